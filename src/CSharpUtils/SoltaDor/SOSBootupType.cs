@@ -1,0 +1,9 @@
+namespace SoltaDor
+{
+    public enum SOSBootupType
+    {
+        Internal,
+        Cloud,
+        External
+    }
+}

@@ -1,0 +1,4 @@
+namespace utilities
+{
+    public delegate void AddDriverProgressCallback(int progress);
+}

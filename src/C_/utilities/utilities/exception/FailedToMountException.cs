@@ -1,0 +1,11 @@
+using System;
+
+namespace utilities
+{
+    public class FailedToMountException : Exception
+    {
+        public FailedToMountException() { }
+        public FailedToMountException(string message) : base(message){}
+        public FailedToMountException(string message, Exception inner) : base(message, inner){}
+    }
+}
