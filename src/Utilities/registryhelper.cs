@@ -1,10 +1,10 @@
 using System;
-using Microsoft.Win32;
 using NativeWrapper;
 using System.IO;
 
 namespace utilities
 {
+    using Microsoft.Win32;
 	public class RegistryHelper
 	{
 		private enum RegistryType

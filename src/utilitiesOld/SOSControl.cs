@@ -2,11 +2,11 @@ using System;
 
 using System.IO;
 
-using Microsoft.Win32;
 using DorviNor;
 
 namespace utilities
 {
+    using Microsoft.Win32;
     /// <summary>
     /// back serivce 
     /// </summary>

@@ -1,6 +1,6 @@
 using System;
 using System.Management;
-using utilities.Properties;
+using Torritix.Hardware;
 
 namespace utilities
 {

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Management;
-using CommonUtilities;
 using Microsoft.Win32;
-using DorviNor = TorritixBios.Logic.Shared;
 
 namespace utilities
 {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Runtime.InteropServices;
 using System.DirectoryServices.AccountManagement;
-using Microsoft.Wim;
 using Microsoft.WMI.Storage;
 using System.IO;
 using System.Collections.Generic;

@@ -22,7 +22,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Dism;
-using Microsoft.Dism.Util;
 using DorviNor;
 
 namespace utilities

@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -7,6 +6,7 @@ using System.Windows.Forms;
 
 namespace utilities
 {
+    using Microsoft.Win32;
     public class DevInfo
     {
         public string Description;

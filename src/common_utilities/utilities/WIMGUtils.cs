@@ -24,7 +24,7 @@ namespace utilities
                         Directory.CreateDirectory(directoryName);
                     WimgApi.SetTemporaryPath(wimHandle, directoryName);
 
-                    WimInfo attributes = WimgApi.GetAttributes(wimHandle);
+                    Microsoft.Wim.WimInfo attributes = WimgApi.GetAttributes(wimHandle);
                     if (attributes.TotalParts > 1)
                     {
                         var parentPath = Directory.GetParent(imgPath).ToString();

@@ -10,11 +10,11 @@ using System.Security;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using DorviNor;
-using Microsoft.Win32;
 using NativeWrapper;
 
 namespace utilities
 {
+    using Microsoft.Win32;
     public class AccountUtils
     {
         private const int USERFLAGS_DISABLED = 2;

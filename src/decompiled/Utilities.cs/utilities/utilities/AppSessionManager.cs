@@ -59,7 +59,7 @@ namespace utilities
 
         public void SetSessionFileFolder(string sessionFileFolder)
         {
-            _currentSessionFolder = FileSysUtils.GetValidFullPath(sessionFileFolder);
+            _currentSessionFolder = FileUtils.GetValidFullPath(sessionFileFolder);
             loadSessionData();
         }
 
@@ -195,7 +195,7 @@ namespace utilities
                         appendSessionData(xElement);
                         XDocument xDocument = new XDocument();
                         xDocument.Add(xElement);
-                        FileUtils.CreateDirQuietly(_currentSessionFolder, overwrite: false);
+                        FileUtils.CreateDirQuietly(_currentSessionFolder, forceClean: false);
                         using (FileStream stream = File.Create(CurrentSessionFileFullPath))
                         {
                             using (StreamWriter textWriter = new StreamWriter(stream, new UTF8Encoding(false)))
@@ -317,7 +317,7 @@ namespace utilities
             }
             if (!Directory.Exists(text))
             {
-                FileUtils.CreateDirQuietly(text, overwrite: false);
+                FileUtils.CreateDirQuietly(text, forceClean: false);
             }
             return Path.Combine(text, "app_session_info.xml");
         }

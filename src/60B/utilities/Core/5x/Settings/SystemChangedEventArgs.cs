@@ -2,6 +2,8 @@ using System;
 
 namespace utilities
 {
+    public delegate void SystemChangedEventHandler(SystemChangedEventArgs e);
+
     public class SystemChangedEventArgs : EventArgs
     {
         public enum SystemStatus
