@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using DorviNor;
 using SoltaDor;
 
 namespace utilities
@@ -25,7 +24,7 @@ namespace utilities
         public static readonly List<string> esp_crit_paths = new List<string>() { @"EFI\Torritix\SOS\BCD" };
         public static readonly List<string> img_crit_paths = new List<string>() { @"sources\install.wim" };
         public static readonly List<string> img_altr_paths = new List<string>() { @"sources\install.swm" };
-        public static readonly List<string> cld_crit_paths = new List<string>() { ProgramsInfo.CloudSOSFolderPath };
+        public static readonly List<string> cld_crit_paths = new List<string>() { @"ProgramData\Torritix\SARemediation\cloudsos" };
         public static readonly List<string> wre_crit_paths = SharedConstantsWinRE.winre_key_files;
 
         public static readonly Dictionary<SOSBASE, List<string>> dellsupport_crit_paths = new Dictionary<SOSBASE, List<string>>()
