@@ -1,8 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Management;
+using DorviNor;
+using Microsoft.Win32;
 using SoltaDor;
 using utilities;
 using Xunit;
@@ -13,10 +17,26 @@ namespace Utilities.Tests
     public class WmiJobsTests
     {
         private const string DspVolumeGuid = "3b8a0f1e-0005-4c1a-9d2e-5f6a7b8c9d05";
+        private const string AgentUninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{5C8E2A41-7B3D-4F60-9A1E-2D4C6B8F0A13}";
 
         public WmiJobsTests()
         {
             Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "wmi-machine.xml"));
+        }
+
+        private static RegistryKey LocalMachine
+        {
+            get { return Microsoft.Win32.Registry.LocalMachine; }
+        }
+
+        // the agent's Uninstall entry as its bundle installer leaves it
+        private static void RegisterAgent(string bundleCachePath)
+        {
+            using (RegistryKey key = LocalMachine.CreateSubKey(AgentUninstallKey))
+            {
+                key.SetValue("DisplayName", MainOSContents.WinServiceAppName);
+                key.SetValue("BundleCachePath", bundleCachePath);
+            }
         }
 
         private static PartitionPos Pos(int disk, int part)
@@ -194,6 +214,131 @@ namespace Utilities.Tests
         {
             Assert.True(ServiceHelper.ChangeStartType("SupportAssistAgent", ServiceHelper.StartTypeAuto));
             Assert.False(ServiceHelper.ChangeStartType("SupportAssistAgent", "Boot"));
+        }
+
+        [Fact]
+        public void GetCurrentOSVersion_ReadsTheVersionValuesAndZeroForAMissingOne()
+        {
+            const string windowsNt = @"SOFTWARE\Microsoft\Windows NT";
+            bool existed = LocalMachine.OpenSubKey(windowsNt) != null;
+            using (RegistryKey key = LocalMachine.CreateSubKey(windowsNt + @"\CurrentVersion"))
+            {
+                key.SetValue("ProductName", "Windows 10 Pro");
+                key.SetValue("CurrentBuildNumber", "19045");
+                key.SetValue("CurrentMajorVersionNumber", 10, RegistryValueKind.DWord);
+                key.SetValue("UBR", 4291, RegistryValueKind.DWord);
+            }
+            try
+            {
+                HardwareInfo.SystemVersion version = HardwareInfo.GetCurrentOSVersion();
+
+                Assert.Equal(new[] { "Windows 10 Pro", "19045", "10", "4291", "0" },
+                    new[] { version.ProductName, version.CurrentBuildNumber, version.CurrentMajorVersionNumber, version.UBR, version.EditionID });
+            }
+            finally
+            {
+                if (!existed)
+                {
+                    LocalMachine.DeleteSubKeyTree(windowsNt, false);
+                }
+            }
+        }
+
+        [Fact]
+        public void GetMainOSVersion_IsEmptyWhenTheMainOSHiveIsNotFound()
+        {
+            HardwareInfo.SystemVersion version = HardwareInfo.GetMainOSVersion();
+
+            Assert.Equal(new[] { "", "", "" }, new[] { version.ProductName, version.CurrentBuildNumber, version.EditionID });
+        }
+
+        [Fact]
+        public void GetScreenResolution_GivesTheBoundsOfTheScreen()
+        {
+            // xvfb-run's one screen
+            Assert.Equal(new[] { new Rectangle(0, 0, 1280, 1024) }, HardwareInfo.GetScreenResolution());
+        }
+
+        [Fact]
+        public void IsRemovableDriver_IsTrueForTheVolumeOfAUsbDisk()
+        {
+            List<Volume> volumes = Drive_Utilities.findAllVolumes();
+
+            Assert.Equal(new[] { "C:", "D:", "E:" }, volumes.Select(v => v.logicalDrive));
+            Assert.Equal(new[] { false, false, true }, volumes.Select(v => Drive_Utilities.IsRemovableDriver(v)));
+        }
+
+        [Fact]
+        public void FindHDD_FindsAFixedDriveThatIsNeitherBootNorRemovable()
+        {
+            // the drives here are mount points ("/"), which no volume letter of the machine names
+            Assert.True(Drive_Utilities.FindHDD());
+        }
+
+        [Fact]
+        public void IsReadOnly_FollowsTheDriveLetterToItsDisk()
+        {
+            Assert.True(Drive_Utilities.IsReadOnly(@"E:\"));
+            Assert.False(Drive_Utilities.IsReadOnly(@"C:\"));
+        }
+
+        [Fact]
+        public void VolumeSNtoVolumeLabel_GivesTheDriveOfTheSerialNumber()
+        {
+            Assert.Equal("E:", Drive_Utilities.VolumeSNtoVolumeLabel("6e21b04a"));
+            Assert.Equal(string.Empty, Drive_Utilities.VolumeSNtoVolumeLabel("00000000"));
+        }
+
+        [Fact]
+        public void CompareOSVersionWithoutRevision_IgnoresOnlyTheRevision()
+        {
+            Assert.True(OSUtilities.CompareOSVersionWithoutRevision("10.0.19045.4291", "10.0.19045.1"));
+            Assert.False(OSUtilities.CompareOSVersionWithoutRevision("10.0.19045.4291", "10.0.22631.4291"));
+        }
+
+        [Fact]
+        public void CompareOSVersionWithoutRevision_ComparesTextThatIsNoVersionAsIs()
+        {
+            Assert.True(OSUtilities.CompareOSVersionWithoutRevision("Unknown", "Unknown"));
+            Assert.False(OSUtilities.CompareOSVersionWithoutRevision("10.0.19045", "Unknown"));
+        }
+
+        [Fact]
+        public void UninstallAgentFunc_RunsTheCachedInstallerToUninstall()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            string installer = Path.Combine(dir, "SupportAssistRemediation.exe");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(installer, "#!/bin/sh\necho \"$@\" > \"$0.args\"\n");
+            Process.Start("chmod", "+x \"" + installer + "\"").WaitForExit();
+            RegisterAgent(installer);
+            try
+            {
+                Process uninstall = ServiceHelper.UninstallAgentFunc();
+                uninstall.WaitForExit();
+
+                Assert.StartsWith("/uninstall /quiet /Log ", File.ReadAllText(installer + ".args"));
+            }
+            finally
+            {
+                LocalMachine.DeleteSubKeyTree(AgentUninstallKey, false);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
+        public void UninstallAgentFunc_WithoutTheCachedInstaller_DropsTheEntryAndUninstallsTheProduct()
+        {
+            RegisterAgent(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "SupportAssistRemediation.exe"));
+            try
+            {
+                Assert.Null(ServiceHelper.UninstallAgentFunc());
+                Assert.Null(LocalMachine.OpenSubKey(AgentUninstallKey));
+            }
+            finally
+            {
+                LocalMachine.DeleteSubKeyTree(AgentUninstallKey, false);
+            }
         }
     }
 }

@@ -148,9 +148,8 @@ namespace utilities
             SystemVersion version = new SystemVersion();
             {
                 Registry_Utilities regutils = new Registry_Utilities(OSUtilities.GetMainOSPartitionLetter() + @"\Windows\System32\Config\SOFTWARE");
-                if (regutils != null)
+                if (regutils.LoadHive())
                 {
-                    regutils.LoadHive();
                     string ProductName = regutils.GetKeyValue(@"Microsoft\Windows NT\CurrentVersion", "ProductName");
                     string CurrentVersion = regutils.GetKeyValue(@"Microsoft\Windows NT\CurrentVersion", "CurrentVersion");
                     string CurrentBuildNumber = regutils.GetKeyValue(@"Microsoft\Windows NT\CurrentVersion", "CurrentBuildNumber");
