@@ -96,7 +96,7 @@ namespace utilities
 					b = 0x01;
 					break;
 				case EFIMediaSubTypeEnum.FilePath:
-					b = 0xA4;
+					b = 0x04;
 					break;
 			}
 			buf[1] = b;

@@ -66,7 +66,7 @@ namespace utilities
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
                 using (RegistryKey key = baseKey.CreateSubKey(keyPath))
                 {
-                    key.SetValue(valueName, value, kind);
+                    key.SetValue(valueName, kind == RegistryValueKind.String ? Convert.ToString(value) : value, kind);
                 }
                 return true;
             }
