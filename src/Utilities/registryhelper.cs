@@ -255,8 +255,7 @@ namespace utilities
             {
 			    using (var key = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
 			    {
-			    	RegistryHelper.AddKeyStringValue(key, appName, appExePath);
-			        return true;
+			    	return RegistryHelper.AddKeyStringValue(key, appName, appExePath);
 			    }
             }
             catch (Exception)
@@ -277,8 +276,7 @@ namespace utilities
             {
                 using (var key = Registry.LocalMachine.OpenSubKey(APP_RUNONCE_SUBKEY, true))
                 {
-                    RegistryHelper.AddKeyStringValue(key, appName, appExePath);
-                    return true;
+                    return RegistryHelper.AddKeyStringValue(key, appName, appExePath);
                 }
             }
             catch (Exception)
@@ -501,8 +499,9 @@ namespace utilities
 				if (CopyKey(registryKey, subKeyName, newSubKeyName))
 				{
 					registryKey.DeleteSubKeyTree(subKeyName);
+					return true;
 				}
-				return true;
+				return false;
 			}
 			catch (Exception)
 			{
@@ -684,7 +683,7 @@ namespace utilities
 							}
 							break;
 						case RegistryValueKind.DWord:
-							if (string.Compare(kind, "DWord", true) == 0 && uint.Parse(value) == (uint)curValue)
+							if (string.Compare(kind, "DWord", true) == 0 && uint.Parse(value) == unchecked((uint)(int)curValue))
 							{
 								return true;
 							}
