@@ -1,5 +1,10 @@
 // Stands in for Windows' WMI (System.Management; Mono's throws NotImplementedException): queries and event watchers.
+using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Xml;
 
 namespace System.Management
 {
@@ -62,15 +67,20 @@ namespace System.Management
 
     public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
 
-    // events would carry the new instance; a repository of a machine at rest raises none
     public class EventArrivedEventArgs : EventArgs
     {
     }
 
+    // answers __InstanceCreationEvent and __InstanceDeletionEvent queries as Windows does for classes without an event provider:
+    // every WITHIN interval it reads the instances of the scope's namespace that the WHERE clause takes as TargetInstance,
+    // tells them apart by their key properties, and raises EventArrived once for each that appeared or went away since the last read
     public class ManagementEventWatcher : IDisposable
     {
+        private readonly object _gate = new object();
         private EventArrivedEventHandler _handlers;
-        private bool _started;
+        private Wql _wql;
+        private HashSet<string> _seen;
+        private Timer _timer;
 
         public ManagementEventWatcher(ManagementScope scope, EventQuery query)
         {
@@ -88,25 +98,77 @@ namespace System.Management
             remove { _handlers -= value; }
         }
 
-        // subscribes to the query's events: the query must parse; the repository never changes, so no event arrives
         public void Start()
         {
-            new Wql(Query?.QueryString);
-            _started = true;
+            Wql wql = new Wql(Query?.QueryString);
+            if (!(IsCreation(wql) || wql.ClassName.Equals("__InstanceDeletionEvent", StringComparison.OrdinalIgnoreCase)) || wql.Within <= TimeSpan.Zero)
+            {
+                throw new ManagementException("Invalid query");
+            }
+            lock (_gate)
+            {
+                Stop();
+                _wql = wql;
+                _seen = Read();
+                _timer = new Timer(Poll, null, wql.Within, wql.Within);
+            }
         }
 
         public void Stop()
         {
-            _started = false;
+            lock (_gate)
+            {
+                _timer?.Dispose();
+                _timer = null;
+            }
         }
 
         public void Dispose()
         {
-            if (_started)
-            {
-                Stop();
-            }
+            Stop();
             _handlers = null;
+        }
+
+        private static bool IsCreation(Wql wql)
+        {
+            return wql.ClassName.Equals("__InstanceCreationEvent", StringComparison.OrdinalIgnoreCase);
+        }
+
+        private HashSet<string> Read()
+        {
+            string ns = Scope.Path.NamespacePath;
+            return new HashSet<string>(WmiRepository.Instances(ns.Length > 0 ? ns : WmiRepository.DefaultNamespace, null)
+                .Where(o => _wql.Where(new ManagementBaseObject { ClassName = _wql.ClassName, Props = { new PropertyData("TargetInstance", o, false) } }))
+                .Select(o => o.InstancePath().Path), StringComparer.OrdinalIgnoreCase);
+        }
+
+        // the handlers run outside the lock, so that one may stop or restart the watcher
+        private void Poll(object state)
+        {
+            int changes;
+            lock (_gate)
+            {
+                if (_timer == null)
+                {
+                    return;
+                }
+                HashSet<string> now;
+                try
+                {
+                    now = Read();
+                }
+                catch (Exception e) when (e is IOException || e is XmlException)
+                {
+                    // the file is being written: the next read takes it
+                    return;
+                }
+                changes = IsCreation(_wql) ? now.Count(p => !_seen.Contains(p)) : _seen.Count(p => !now.Contains(p));
+                _seen = now;
+            }
+            for (int i = 0; i < changes; i++)
+            {
+                _handlers?.Invoke(this, new EventArrivedEventArgs());
+            }
         }
     }
 }

@@ -40,9 +40,10 @@ namespace System.Management
         private static IEnumerable<XElement> Of(XElement root, string kind, string namespacePath, string className)
         {
             return root.Elements(kind).Where(e => ManagementPath.SameNamespace((string)e.Attribute("namespace") ?? DefaultNamespace, namespacePath)
-                && className.Equals((string)e.Attribute("class"), StringComparison.OrdinalIgnoreCase));
+                && (className == null || className.Equals((string)e.Attribute("class"), StringComparison.OrdinalIgnoreCase)));
         }
 
+        // a null class name takes the instances of every class
         internal static List<ManagementObject> Instances(string namespacePath, string className)
         {
             XElement root = Load(out string server);

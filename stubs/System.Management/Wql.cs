@@ -1,5 +1,6 @@
 // Stands in for Windows' WMI (System.Management; Mono's throws NotImplementedException): the WQL forms the library writes.
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 
@@ -26,7 +27,7 @@ namespace System.Management
             ClassName = Next();
             if (Is("within"))
             {
-                Next();
+                Within = TimeSpan.FromSeconds(double.Parse(Next(), CultureInfo.InvariantCulture));
             }
             Where = Is("where") ? Or() : (o => true);
             if (_at < _tokens.Count)
@@ -38,6 +39,8 @@ namespace System.Management
         internal List<string> Properties { get; } = new List<string>();
 
         internal string ClassName { get; }
+
+        internal TimeSpan Within { get; }
 
         internal Func<ManagementBaseObject, bool> Where { get; }
 

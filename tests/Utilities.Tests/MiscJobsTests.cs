@@ -37,6 +37,27 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void MailboxLocalFilePath_IsGivenWhenTheSupportPartitionHoldsTheIdFile()
+        {
+            string root = Path.Combine(Path.GetTempPath(), "MiscJobsTests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            try
+            {
+                Assert.True(PartitionInfoMng.SetMountedDriveRoot(PartitionType.TorritixSupport, root));
+                Assert.Null(SharedConstantsWinRE.GetMailboxLocalFilePath());
+
+                Directory.CreateDirectory(Path.Combine(root, "data", "mailbox"));
+                File.WriteAllText(Path.Combine(root, @"data\mailbox\IDFile12329I87yh6uiuy12jh4bfdsf#sshet2hdppofa-fmngJjddcv---"), string.Empty);
+                Assert.Equal(Path.Combine(root, @"data\mailbox\mailbox.data"), SharedConstantsWinRE.GetMailboxLocalFilePath());
+            }
+            finally
+            {
+                PartitionInfoMng.SetMountedDriveRoot(PartitionType.TorritixSupport, "?");
+                Directory.Delete(root, true);
+            }
+        }
+
+        [Fact]
         public void PartitionInfoMng_MapsVolumeLabelsAndPartitionTypes()
         {
             Assert.Equal("DELLSUPPORT", PartitionInfoMng.GetVolumeLabel(PartitionType.HDDTorritixSupport));

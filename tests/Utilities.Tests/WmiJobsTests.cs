@@ -5,6 +5,8 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Management;
+using System.Threading;
+using System.Xml.Linq;
 using DorviNor;
 using Microsoft.Win32;
 using SoltaDor;
@@ -165,16 +167,42 @@ namespace Utilities.Tests
         }
 
         [Fact]
-        public void UsbInsertionWatcher_IsCreatedStartedAndDisposed()
+        public void UsbInsertionWatcher_CallsItsListenerOnceWhenAUsbHubArrives()
         {
+            string machine = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "wmi-machine.xml");
+            string copy = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.Copy(machine, copy);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", copy);
+            int calls = 0;
+            EventArrivedEventHandler listener = (sender, e) => Interlocked.Increment(ref calls);
             ManagementEventWatcher watcher = Drive_Utilities.CreateUsbDeviceInsertionWatcher();
-            EventArrivedEventHandler listener = (sender, e) => { };
+            try
+            {
+                Drive_Utilities.SubscribeToWmiEventWatcher(listener, watcher);
+                AddInstance(copy, "Win32_PnPEntity", @"PCI\VEN_10EC&DEV_8168\01");
+                Thread.Sleep(2000);
+                Assert.Equal(0, calls);
 
-            Assert.Equal("select * from __InstanceCreationEvent within 1 where TargetInstance ISA 'Win32_USBHub'", watcher.Query.QueryString);
-            Drive_Utilities.SubscribeToWmiEventWatcher(listener, watcher);
-            Drive_Utilities.UnsubscribeFromWmiEventWatcher(listener, watcher);
-            Drive_Utilities.DisposeWmiEventWatcher(ref watcher);
-            Assert.Null(watcher);
+                AddInstance(copy, "Win32_USBHub", @"USB\ROOT_HUB30\4&2A9E1C1B&0&0");
+                Thread.Sleep(2000);
+                Assert.Equal(1, calls);
+            }
+            finally
+            {
+                Drive_Utilities.DisposeWmiEventWatcher(ref watcher);
+                Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
+                File.Delete(copy);
+            }
+        }
+
+        // a device arrives: its instance joins the repository in one step
+        private static void AddInstance(string repository, string className, string deviceId)
+        {
+            XDocument machine = XDocument.Load(repository);
+            machine.Root.Add(new XElement("instance", new XAttribute("namespace", @"root\cimv2"), new XAttribute("class", className),
+                new XElement("property", new XAttribute("name", "DeviceID"), new XAttribute("type", "string"), new XAttribute("key", "true"), deviceId)));
+            machine.Save(repository + ".new");
+            File.Replace(repository + ".new", repository, null);
         }
 
         [Fact]

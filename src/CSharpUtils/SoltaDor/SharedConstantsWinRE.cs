@@ -62,7 +62,7 @@ namespace SoltaDor
             string dspDrive = PartitionInfoMng.GetMountedDriveRoot(PartitionType.TorritixSupport);
             string id_file = Path.Combine(dspDrive, local_mailbox_id_file);
 
-            return null;
+            return File.Exists(id_file) ? Path.Combine(dspDrive, local_mailbox_filepath) : null;
         }
 
         #region File Key Names

@@ -8,16 +8,16 @@ namespace utilities
     {
         public static bool ApplyImage(string imgPath, string targetPath, WimMessageCallback callback, int imgIndex = 1)
         {
+            if (string.IsNullOrWhiteSpace(imgPath) || string.IsNullOrWhiteSpace(targetPath))
+            {
+                LogWrapper.Logger.Error("Image path and target path can not be null.");
+                return false;
+            }
+
             string directoryName = Path.Combine(Path.GetPathRoot(targetPath), Path.GetRandomFileName());
 
             try
             {
-                if (string.IsNullOrWhiteSpace(imgPath) || string.IsNullOrWhiteSpace(targetPath))
-                {
-                    LogWrapper.Logger.Error("Image path and target path can not be null.");
-                    return false;
-                }
-
                 using (WimHandle wimHandle = WimgApi.CreateFile(imgPath, WimFileAccess.Read, WimCreationDisposition.OpenExisting, WimCreateFileOptions.Verify, WimCompressionType.None))
                 {
                     if (!Directory.Exists(directoryName))
