@@ -136,8 +136,7 @@ namespace System.Management
 
         private HashSet<string> Read()
         {
-            string ns = Scope.Path.NamespacePath;
-            return new HashSet<string>(WmiRepository.Instances(ns.Length > 0 ? ns : WmiRepository.DefaultNamespace, null)
+            return new HashSet<string>(WmiRepository.Instances(Scope.Namespace, null)
                 .Where(o => _wql.Where(new ManagementBaseObject { ClassName = _wql.ClassName, Props = { new PropertyData("TargetInstance", o, false) } }))
                 .Select(o => o.InstancePath().Path), StringComparer.OrdinalIgnoreCase);
         }

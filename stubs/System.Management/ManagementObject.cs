@@ -42,11 +42,7 @@ namespace System.Management
 
         internal string EffectiveNamespace
         {
-            get
-            {
-                string scopeNs = Scope.Path.NamespacePath;
-                return _path.NamespacePath.Length > 0 ? _path.NamespacePath : scopeNs.Length > 0 ? scopeNs : WmiRepository.DefaultNamespace;
-            }
+            get { return _path.NamespacePath.Length > 0 ? _path.NamespacePath : Scope.Namespace; }
         }
 
         internal override List<PropertyData> Props
@@ -179,8 +175,7 @@ namespace System.Management
 
         public ManagementObjectCollection Get()
         {
-            string ns = Scope.Path.NamespacePath;
-            return new ManagementObjectCollection(Wql.Select(ns.Length > 0 ? ns : WmiRepository.DefaultNamespace, Query.QueryString));
+            return new ManagementObjectCollection(Wql.Select(Scope.Namespace, Query.QueryString));
         }
     }
 }

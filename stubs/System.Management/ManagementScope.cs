@@ -23,6 +23,12 @@ namespace System.Management
 
         public ManagementPath Path { get; set; }
 
+        // the scope's namespace; a path without one means root\cimv2
+        internal string Namespace
+        {
+            get { return Path.NamespacePath.Length > 0 ? Path.NamespacePath : WmiRepository.DefaultNamespace; }
+        }
+
         public ConnectionOptions Options { get; set; }
     }
 
