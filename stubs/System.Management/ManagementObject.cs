@@ -129,7 +129,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> _objects;
 
@@ -147,9 +147,15 @@ namespace System.Management
         {
             return _objects.GetEnumerator();
         }
+
+        // as Windows' collection lets its enumeration go; the objects taken from it stay whole
+        public void Dispose()
+        {
+            _objects.Clear();
+        }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : System.ComponentModel.Component
     {
         public ManagementObjectSearcher(string queryString) : this(null, new ObjectQuery(queryString))
         {
