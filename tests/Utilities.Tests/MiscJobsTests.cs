@@ -37,6 +37,15 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void PartitionInfoMng_SetDriveRootPaths_KeepsTheRootsWhenGivenNone()
+        {
+            PartitionInfoMng.SetDriveRootPaths(null);
+            PartitionInfoMng.SetDriveRootPaths(new string[0]);
+
+            Assert.Null(PartitionInfoMng.GetMountedDriveRoot(PartitionType.Image));
+        }
+
+        [Fact]
         public void MailboxLocalFilePath_IsGivenWhenTheSupportPartitionHoldsTheIdFile()
         {
             string root = Path.Combine(Path.GetTempPath(), "MiscJobsTests-" + Guid.NewGuid().ToString("N"));

@@ -164,6 +164,11 @@ namespace SoltaDor
                 }
             }
 
+            if (drvRoots == null || drvRoots.Length == 0)
+            {
+                return;
+            }
+
             int index = 0;
             foreach (PartitionType p in Enum.GetValues(typeof(PartitionType)))
             {
@@ -191,6 +196,7 @@ namespace SoltaDor
                 {
                     sourceDrive = (string)registryKey.GetValue(SOURCEDRIVE_VALUENAME);
                     _sosExternalBootDrive = sourceDrive;
+                    registryKey.Close();
                 }
             }
             catch
