@@ -53,11 +53,11 @@ namespace utilities
         private void FindPhysicalDisk(string nameSpace,string className,bool isFlag)
         {
             LogWrapper.Logger.Debug($"FindPhysicalDisk namespace=[{nameSpace}], className=[{className}], isFlag=[{isFlag}]");
-            ManagementClass cls = new ManagementClass(nameSpace + ":" + className);
+            using ManagementClass cls = new ManagementClass(nameSpace + ":" + className);
             cls.Get();
             cls.Scope.Options.EnablePrivileges = true;
 
-            ManagementObjectCollection objCollections = cls.GetInstances();
+            using ManagementObjectCollection objCollections = cls.GetInstances();
             if (objCollections != null && objCollections.Count > 0)
             {
                 FindWMI(objCollections, isFlag);
@@ -109,7 +109,7 @@ namespace utilities
                 var targetValue = target[targetPropertyName].ToString().Trim();
                 LogWrapper.Logger.Debug($"source {sourcePropertyName}={sourceValue}");
                 LogWrapper.Logger.Debug($"target {targetPropertyName}={targetValue}");
-                if (sourceValue.Equals(targetValue, StringComparison.InvariantCultureIgnoreCase))
+                if (sourceValue.Length > 0 && sourceValue.Equals(targetValue, StringComparison.InvariantCultureIgnoreCase))
                 {
                     _physicaldisk = target;
                     isFound = true;

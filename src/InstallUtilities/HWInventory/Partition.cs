@@ -14,12 +14,13 @@ namespace utilities
             _diskpartitionObject = partitionObj;
             _drives = new List<DiskDrive>();
 
-            ManagementClass winDiskdrive2Partition = new ManagementClass(Drive_Utilities.CIM_NAMESPACE + ":" + Drive_Utilities.WIN32_DISKDRIVETODISKPARTITION);
+            using ManagementClass winDiskdrive2Partition = new ManagementClass(Drive_Utilities.CIM_NAMESPACE + ":" + Drive_Utilities.WIN32_DISKDRIVETODISKPARTITION);
             winDiskdrive2Partition.Get();
             winDiskdrive2Partition.Scope.Options.EnablePrivileges = true;
 
             ManagementPath mgmtpath = _diskpartitionObject.Path;
-            foreach (ManagementObject win32Partition2diskdrive in winDiskdrive2Partition.GetInstances())
+            using ManagementObjectCollection links = winDiskdrive2Partition.GetInstances();
+            foreach (ManagementObject win32Partition2diskdrive in links)
             {
                 if (String.Equals(mgmtpath.Path, win32Partition2diskdrive["Dependent"].ToString(), StringComparison.InvariantCultureIgnoreCase))
                 {

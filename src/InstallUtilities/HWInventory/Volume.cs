@@ -47,12 +47,13 @@ namespace utilities
             _logicalDiskObject = logicalDiskobj;
             _partitions = new System.Collections.Generic.List<Partition>();
 
-            ManagementClass logical2Diskpartition = new ManagementClass(Drive_Utilities.CIM_NAMESPACE + ":" + Drive_Utilities.WIN32_LOGICALDISKTOPARTITION);
+            using ManagementClass logical2Diskpartition = new ManagementClass(Drive_Utilities.CIM_NAMESPACE + ":" + Drive_Utilities.WIN32_LOGICALDISKTOPARTITION);
             logical2Diskpartition.Get();
             logical2Diskpartition.Scope.Options.EnablePrivileges = true;
 
             ManagementPath mgmtpath = _logicalDiskObject.Path;
-            foreach (ManagementObject logicalDiskToPartitionObj in logical2Diskpartition.GetInstances())
+            using ManagementObjectCollection links = logical2Diskpartition.GetInstances();
+            foreach (ManagementObject logicalDiskToPartitionObj in links)
             {
                 if (String.Equals(mgmtpath.Path, logicalDiskToPartitionObj["Dependent"].ToString(), StringComparison.InvariantCultureIgnoreCase))
                 {
@@ -198,6 +199,10 @@ namespace utilities
                 {
                     try
                     {
+                        if (String.IsNullOrEmpty(volume["DriveLetter"]?.ToString()))
+                        {
+                            continue;
+                        }
                         char drv = Char.ToUpper(volume["DriveLetter"].ToString()[0]);
                         int rawStatus;
                         if (Int32.TryParse(volume["ProtectionStatus"].ToString(), out rawStatus))
@@ -350,6 +355,10 @@ namespace utilities
                         {
                             try
                             {
+                                if (String.IsNullOrEmpty(volume["DriveLetter"]?.ToString()))
+                                {
+                                    continue;
+                                }
                                 char drv = Char.ToUpper(volume["DriveLetter"].ToString()[0]);
                                 if (drv == Char.ToUpper(volLetter)) {
                                     ManagementBaseObject tmpEntry = volume.InvokeMethod("GetEncryptionMethod", null, null);
