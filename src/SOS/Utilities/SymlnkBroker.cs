@@ -160,12 +160,22 @@ namespace utilities
                 Group part_grp = m.Groups[res_index_part];
                 Logger.Debug("resolveDiskPartIndex() Regex parse result diskGrp(" + disk_grp.Success.ToString() + ", " + disk_grp.Value + ") partGrp(" + part_grp.Success.ToString() + ", " + part_grp.Value + ")");
 
-                // disk_grp.Value can be empty for disk 0, i.e. '\\Device\\HarddiskVolume5' can match disk 0 and partition 5.
+                // The number of '\\Device\\HarddiskVolume5' counts the volumes of all disks, it is no partition number:
+                // the partition is the one whose '\\Device\\HarddiskN\\PartitionM' link points at that volume device.
                 if (disk_grp.Success && part_grp.Success)
                 {
-                    diskInd = string.IsNullOrWhiteSpace(disk_grp.Value) ? 0 : Convert.ToInt32(disk_grp.Value);
-                    partInd = Convert.ToInt32(part_grp.Value);
-                    ret = true;
+                    ManagementClass mgmt_p_class = new ManagementClass("\\\\.\\ROOT\\Microsoft\\Windows\\Storage:MSFT_Partition");
+                    foreach (ManagementObject part in mgmt_p_class.GetInstances())
+                    {
+                        PartitionPos pos = new PartitionPos(part);
+                        if (m.Value.Equals(PartitionHelper.GetSymbolicLinkTarget(pos), StringComparison.OrdinalIgnoreCase))
+                        {
+                            diskInd = pos.disk_ind;
+                            partInd = pos.part_ind;
+                            ret = true;
+                            break;
+                        }
+                    }
                 }
                 else
                 {
@@ -257,7 +267,7 @@ namespace utilities
 
                 string thisFileName = string.Empty;
 
-                if (((wfd_lpfindfiledata.dwFileAttributes == System.IO.FileAttributes.Directory) & (isDir)) || ((wfd_lpfindfiledata.dwFileAttributes != System.IO.FileAttributes.Directory) & (!isDir)))
+                if ((wfd_lpfindfiledata.dwFileAttributes.HasFlag(System.IO.FileAttributes.Directory) & (isDir)) || (!wfd_lpfindfiledata.dwFileAttributes.HasFlag(System.IO.FileAttributes.Directory) & (!isDir)))
                 {             
                     wb = Encoding.Unicode.GetBytes(wfd_lpfindfiledata.cFileName);
                     thisFileName = Encoding.Default.GetString(wb);
@@ -754,9 +764,9 @@ namespace utilities
                         }
 
                         Logger.Debug("FindPartObjects() Found matched partition! Label:" + volLabel + ", Partition:" + pos + ", curGptTypeStr:" + curGptTypeStr);
-
-                        posList.Add(pos);
                     }
+
+                    posList.Add(pos);
                 }
             }
             catch (Exception ex)
