@@ -101,7 +101,7 @@ namespace utilities
 
             try
             {
-                if (winVol.Format((uint)winVol.BlockSize, false, FileSystem, Label, true, 0) != 0)
+                if (winVol.Format((uint)winVol.BlockSize, EnableCompression, FileSystem, Label, QuickFormat, Version) != 0)
                 {
                     LogWrapper.Logger.Info("Format Failed.");
                     bRet = false;
@@ -134,8 +134,7 @@ namespace utilities
                 switch (part)
                 {
                     case CompID.SOS:
-                        mount_dellsupport(path, null, true, targetKeyFiles);
-                        bRet = true;
+                        bRet = mount_dellsupport(path, null, true, targetKeyFiles);
                         break;
                     case CompID.WRE:
                         mount_wre(path, targetKeyFiles);
@@ -402,7 +401,7 @@ namespace utilities
         public static void umount_all_by_guid(string keyword)
         {
             string mp = String.Empty;
-            while ((mp = get_mp_by_guid(keyword)) != null)
+            while ((mp = get_mp_by_guid(keyword)) != null && isMounted(mp))
             {
                 umount(mp);
             }
