@@ -250,8 +250,9 @@ namespace utilities
 
                 watcher.Start();
             }
-            catch (ManagementException )
+            catch (ManagementException ex)
             {
+                LogWrapper.Logger.Error("Failed to start the USB insertion watcher: " + ex);
             }
         }
 
@@ -379,8 +380,9 @@ namespace utilities
                 watcher.EventArrived += lisener_handler;
                 watcher.Start();
             }
-            catch (ManagementException )
+            catch (ManagementException ex)
             {
+                LogWrapper.Logger.Error("Failed to start the SD insertion watcher: " + ex);
             }
 
         }
@@ -399,8 +401,9 @@ namespace utilities
                 watcher.EventArrived += lisener_handler;
                 watcher.Start();
             }
-            catch (ManagementException )
+            catch (ManagementException ex)
             {
+                LogWrapper.Logger.Error("Failed to start the SD removal watcher: " + ex);
             }
 
         }
@@ -419,8 +422,9 @@ namespace utilities
                 watcher.EventArrived += lisener_handler;
                 watcher.Start();
             }
-            catch (ManagementException )
+            catch (ManagementException ex)
             {
+                LogWrapper.Logger.Error("Failed to start the USB removal watcher: " + ex);
             }
         }
 
