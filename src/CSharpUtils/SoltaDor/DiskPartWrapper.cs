@@ -38,10 +38,12 @@ namespace SoltaDor
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
 
-                Process procDiskPart = Process.Start(procS);
-                dumpOutput = procDiskPart.StandardOutput.ReadToEnd();
-                procDiskPart.WaitForExit();
-                exitCode = procDiskPart.ExitCode;
+                using (Process procDiskPart = Process.Start(procS))
+                {
+                    dumpOutput = procDiskPart.StandardOutput.ReadToEnd();
+                    procDiskPart.WaitForExit();
+                    exitCode = procDiskPart.ExitCode;
+                }
                 File.Delete(diskpart_file);
 
                 if (exitCode == 0)
