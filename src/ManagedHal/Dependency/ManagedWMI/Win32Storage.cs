@@ -30,9 +30,13 @@ namespace Microsoft.WMI.Storage
             }
 
             List<T> instances = new List<T>();
-            foreach (ManagementObject mo in new ManagementObjectSearcher(Scope, wql).Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Scope, wql))
+            using (ManagementObjectCollection results = searcher.Get())
             {
-                instances.Add(wrap(mo));
+                foreach (ManagementObject mo in results)
+                {
+                    instances.Add(wrap(mo));
+                }
             }
             return instances;
         }
