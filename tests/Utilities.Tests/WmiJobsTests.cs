@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using DorviNor;
 using Microsoft.Win32;
@@ -130,6 +131,29 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void FindPartitions_WithoutLabel_GivesEachPartitionOfTheType()
+        {
+            Assert.Equal(new[] { Pos(0, 4), Pos(0, 5) }, SymlnkBroker.FindPartitions(PartitionInfoMng.MOUNTABLE_TORRITIX_SUPPORT_GUID));
+        }
+
+        [Fact]
+        public void UmountAllByGuid_EndsAtAVolumeWhoseNameIsNoMountPoint()
+        {
+            string copy = ServeChangedMachine(machine => machine.Add(Instance(@"root\cimv2", "Win32_Volume",
+                Prop("DeviceID", "string", @"\\?\Volume{3b8a0f1e-0007-4c1a-9d2e-5f6a7b8c9d07}\"), Prop("Name", "string", Path.GetPathRoot(Path.GetTempPath())))));
+            try
+            {
+                Task umount = Task.Run(() => PartitionHelper.umount_all_by_guid("3b8a0f1e-0007-4c1a-9d2e-5f6a7b8c9d07"));
+
+                Assert.True(umount.Wait(TimeSpan.FromSeconds(30)));
+            }
+            finally
+            {
+                StopServing(copy);
+            }
+        }
+
+        [Fact]
         public void GetDriveCaptionByLabel_GivesTheDriveOrEmptyForAVolumeWithoutLetter()
         {
             Assert.Equal(@"C:\", SymlnkBroker.GetDriveCaptionByLabel("windows"));
@@ -150,6 +174,24 @@ namespace Utilities.Tests
         {
             Assert.Equal(VolEnecryptionType.ENC_BITLOCKER, Volume.GetEncryptType('C'));
             Assert.Equal(VolEnecryptionType.ENC_HW, Volume.GetEncryptType('d'));
+        }
+
+        [Fact]
+        public void EncryptionStatusAndType_PassOverAVolumeWithoutLetter()
+        {
+            string copy = ServeChangedMachine(machine => machine.Elements("instance").First(i => (string)i.Attribute("class") == "Win32_EncryptableVolume")
+                .AddBeforeSelf(Instance(@"root\CIMV2\Security\MicrosoftVolumeEncryption", "Win32_EncryptableVolume",
+                    Prop("DeviceID", "string", @"\\?\Volume{3b8a0f1e-0004-4c1a-9d2e-5f6a7b8c9d04}\"), Prop("DriveLetter", null, null), Prop("ProtectionStatus", "uint", "0"))));
+            try
+            {
+                Assert.True(Volume.GetSSWEncSts('c', out VolEncryptStatus status, true));
+                Assert.Equal(VolEncryptStatus.Protected, status);
+                Assert.Equal(VolEnecryptionType.ENC_BITLOCKER, Volume.GetEncryptType('C'));
+            }
+            finally
+            {
+                StopServing(copy);
+            }
         }
 
         [Fact]
@@ -203,6 +245,34 @@ namespace Utilities.Tests
                 new XElement("property", new XAttribute("name", "DeviceID"), new XAttribute("type", "string"), new XAttribute("key", "true"), deviceId)));
             machine.Save(repository + ".new");
             File.Replace(repository + ".new", repository, null);
+        }
+
+        // a changed copy of the machine serves WMI until StopServing
+        private static string ServeChangedMachine(Action<XElement> change)
+        {
+            string copy = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".xml");
+            XDocument machine = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "wmi-machine.xml"));
+            change(machine.Root);
+            machine.Save(copy);
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", copy);
+            return copy;
+        }
+
+        private static void StopServing(string copy)
+        {
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "wmi-machine.xml"));
+            File.Delete(copy);
+        }
+
+        private static XElement Instance(string ns, string className, params XElement[] properties)
+        {
+            return new XElement("instance", new XAttribute("namespace", ns), new XAttribute("class", className), properties);
+        }
+
+        // no type: a null value
+        private static XElement Prop(string name, string type, string value)
+        {
+            return new XElement("property", new XAttribute("name", name), type == null ? null : new XAttribute("type", type), value);
         }
 
         [Fact]
@@ -294,6 +364,28 @@ namespace Utilities.Tests
 
             Assert.Equal(new[] { "C:", "D:", "E:" }, volumes.Select(v => v.logicalDrive));
             Assert.Equal(new[] { false, false, true }, volumes.Select(v => Drive_Utilities.IsRemovableDriver(v)));
+        }
+
+        [Fact]
+        public void IsRemovableDriver_FindsTheDiskOfABlankSerialByItsIndex()
+        {
+            string copy = ServeChangedMachine(machine =>
+            {
+                foreach (XElement serial in machine.Descendants("property").Where(p => (string)p.Attribute("name") == "SerialNumber"))
+                {
+                    serial.Value = string.Empty;
+                }
+                machine.Elements("instance").First(i => (string)i.Attribute("class") == "MSFT_PhysicalDisk").AddBeforeSelf(Instance(@"ROOT\Microsoft\Windows\Storage", "MSFT_PhysicalDisk",
+                    Prop("ObjectId", "string", "PD:0"), Prop("DeviceID", "string", "0"), Prop("SerialNumber", "string", ""), Prop("BusType", "ushort", "11")));
+            });
+            try
+            {
+                Assert.True(Drive_Utilities.IsRemovableDriver(Drive_Utilities.findAllVolumes().Single(v => v.logicalDrive == "E:")));
+            }
+            finally
+            {
+                StopServing(copy);
+            }
         }
 
         [Fact]
