@@ -157,7 +157,7 @@ namespace utilities
             }
             if (flag2)
             {
-                localAccountCount = LocalAdmAccountnames.Count;
+                localAccountCount = LocalAdmAccountnames.Count - (flag ? msAccountCount : 0);
             }
             else
             {
@@ -186,6 +186,7 @@ namespace utilities
                 string schemaClassName = null;
                 foreach (object item in (IEnumerable)directoryEntry2.Invoke("Members"))
                 {
+                    directoryEntry3?.Close();
                     directoryEntry3 = new DirectoryEntry(item);
                     schemaClassName = directoryEntry3.SchemaClassName;
                     if (schemaClassName != null && schemaClassName.Equals("User", StringComparison.CurrentCultureIgnoreCase))
@@ -274,7 +275,13 @@ namespace utilities
                 num += totalMSAUsersCount;
                 if (NetAPIInterop.IsInDomain())
                 {
-                    num += GetDomainAdminCount();
+                    int domainAdminCount = GetDomainAdminCount();
+                    if (-1 == domainAdminCount)
+                    {
+                        LogWrapper.Logger.Error("Failed to get count of the domain users on current machine.");
+                        return -1;
+                    }
+                    num += domainAdminCount;
                 }
             }
             catch (Exception ex)
@@ -429,7 +436,7 @@ namespace utilities
             }
             try
             {
-                WindowsIdentity windowsIdentity = new WindowsIdentity(activeUserToken);
+                using WindowsIdentity windowsIdentity = new WindowsIdentity(activeUserToken);
                 Utils.GetUserInfo(out localUserName, out localDomain, out sAMAccount, out SID, windowsIdentity);
                 string prefix = "MicrosoftAccount\\";
                 foreach (IdentityReference group in windowsIdentity.Groups)
@@ -471,21 +478,27 @@ namespace utilities
                 LogWrapper.Logger.Error("GetActiveAccount occur error: " + ex.Message);
                 return false;
             }
+            finally
+            {
+                WinAPI.CloseHandle(activeUserToken);
+            }
         }
 
         public static bool GetMSAEmailFromActiveAccount(out string MSAEmal)
         {
             MSAEmal = string.Empty;
             int curSessionID = -1;
+            IntPtr activeUserToken = IntPtr.Zero;
+            WindowsIdentity windowsIdentity = null;
             try
             {
-                IntPtr activeUserToken = ProcessHelper.GetActiveUserToken(out curSessionID);
+                activeUserToken = ProcessHelper.GetActiveUserToken(out curSessionID);
                 if (IntPtr.Zero == activeUserToken)
                 {
                     LogWrapper.Logger.Warn("GetActiveAccount failed to get active user's token");
                     return false;
                 }
-                WindowsIdentity windowsIdentity = new WindowsIdentity(activeUserToken);
+                windowsIdentity = new WindowsIdentity(activeUserToken);
                 if (windowsIdentity == null)
                 {
                     windowsIdentity = WindowsIdentity.GetCurrent();
@@ -516,6 +529,14 @@ namespace utilities
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error($"GetMSAEmailFromActiveAccount Exception: {ex.ToString()}");
+            }
+            finally
+            {
+                windowsIdentity?.Dispose();
+                if (IntPtr.Zero != activeUserToken)
+                {
+                    WinAPI.CloseHandle(activeUserToken);
+                }
             }
             return false;
         }
