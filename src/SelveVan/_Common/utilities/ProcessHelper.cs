@@ -61,6 +61,7 @@ namespace utilities
             var luid = new WinAPI.LUID();
             if (!WinAPI.LookupPrivilegeValue(string.Empty, in_strTokenToEnable, ref luid))
             {
+                CloseUserToken(tokenHandle);
                 return false;
             }
 
@@ -71,11 +72,13 @@ namespace utilities
                                             m_nAttributes = WinAPI.SE_PRIVILEGE_ENABLED
                                         };
 
-            // Add ACLs
-            if (!WinAPI.AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivs, 0, val, val))
+            // Add ACLs (the call also succeeds when the token lacks the privilege: 1300, ERROR_NOT_ALL_ASSIGNED)
+            if (!WinAPI.AdjustTokenPrivileges(tokenHandle, false, ref tokenPrivs, 0, val, val) || 1300 == Marshal.GetLastWin32Error())
             {
+                CloseUserToken(tokenHandle);
                 return false;
             }
+            CloseUserToken(tokenHandle);
             return true;
         }
 
@@ -212,7 +215,7 @@ namespace utilities
                 // providing non-null lpApplicationName. For example, the
                 // cmd.exe file automatically prepends c:\windows\system32\cmd.exe
                 // when you supply non-null lpCommandLine but not lpApplicationName.
-                string commandLine = String.Format("{0} {1}", appPath, args);
+                string commandLine = String.Format("\"{0}\" {1}", appPath, args);
                 WinAPI.PROCESS_INFORMATION pi = new WinAPI.PROCESS_INFORMATION();
                 bool success = WinAPI.CreateProcessWithTokenW(
                     hToken, // token, must be produced by CreateProcessWithLogonW, LogonUser, DuplicateTokenEx called within the context of a process in session 0 or an elevated process, etc...
@@ -360,6 +363,7 @@ namespace utilities
             WinAPI.PROFILEINFO profileInfo = new WinAPI.PROFILEINFO();
 
             IntPtr hUserToken = IntPtr.Zero;
+            IntPtr pEnv = IntPtr.Zero;
 
             uint activeSessionId = 0xFFFFFFFF;
 
@@ -411,7 +415,7 @@ namespace utilities
                         }
                         else
                         {
-                            errCode = SimpleProcessStart(in_strTarget, in_strArguments);
+                            errCode = LaunchApp(in_strTarget, in_strArguments, windowStyle: ProcessWindowStyle.Normal, shouldCreateNoWindow: false, shouldUseShellExecute: true);
                             return errCode;
                         }
                     }
@@ -473,7 +477,7 @@ namespace utilities
                         }
                         else
                         {
-                            errCode = SimpleProcessStart(in_strTarget, in_strArguments);
+                            errCode = LaunchApp(in_strTarget, in_strArguments, windowStyle: ProcessWindowStyle.Normal, shouldCreateNoWindow: false, shouldUseShellExecute: true);
                             return errCode;
                         }
                     }
@@ -481,7 +485,6 @@ namespace utilities
 
                 procAttr.Length = Marshal.SizeOf(procAttr);
 
-                IntPtr pEnv = IntPtr.Zero;
                 if (!WinAPI.CreateEnvironmentBlock(ref pEnv, hUserToken, false))
                 {
                     LogWrapper.Logger.Debug("CreateUIProcessFromLocalSystem() #5-1");
@@ -522,7 +525,7 @@ namespace utilities
                 if (!WinAPI.CreateProcessAsUser(
                             hUserToken,
                             null,
-                            in_strTarget + " " + in_strArguments,
+                            "\"" + in_strTarget + "\" " + in_strArguments,
                             ref procAttr,
                             ref procAttr,
                             false,
@@ -567,6 +570,18 @@ namespace utilities
                 {
                     WinAPI.CloseHandle(procInfo.hThread);
                 }
+
+                if (profileInfo.hProfile != IntPtr.Zero)
+                {
+                    WinAPI.UnloadUserProfile(hUserToken, profileInfo.hProfile);
+                }
+
+                if (pEnv != IntPtr.Zero)
+                {
+                    WinAPI.DestroyEnvironmentBlock(pEnv);
+                }
+
+                CloseUserToken(hUserToken);
 
                 LogWrapper.Logger.Info("CreateUIProcessFromLocalSystem() exitCode:" + errCode
                     + ", Target:" + in_strTarget + ", Args:" + in_strArguments + ", ActiveOnly:" + createOnlyForActiveUser.ToString()
@@ -707,6 +722,7 @@ namespace utilities
         {
             IntPtr hToken = IntPtr.Zero;
             IntPtr duplicateToken = IntPtr.Zero;
+            IntPtr hProcess = IntPtr.Zero;
 
             try
             {
@@ -717,7 +733,7 @@ namespace utilities
                 int pid;
                 WinAPI.GetWindowThreadProcessId(shellWindow, out pid);
                 // Use the PID to open an explorer.exe process
-                IntPtr hProcess = WinAPI.OpenProcess(WinAPI.PROCESS_ACCESS_FLAGS.All, false, pid);
+                hProcess = WinAPI.OpenProcess(WinAPI.PROCESS_ACCESS_FLAGS.All, false, pid);
                 // Open up the security token of the process explorer (same as shell) with TOKEN_ALL_ACCESS
                 if (!WinAPI.OpenProcessToken(hProcess, 0xF01FF, ref hToken))
                 {
@@ -738,6 +754,10 @@ namespace utilities
             finally 
             {
                 CloseUserToken(hToken);                
+                if (hProcess != IntPtr.Zero)
+                {
+                    WinAPI.CloseHandle(hProcess);
+                }
             }
         }
 
