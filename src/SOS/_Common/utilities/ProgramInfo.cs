@@ -31,13 +31,13 @@ namespace utilities
             string displayVersion;
             string publisher;                        
 
-            RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
-            RegistryKey subKey = regKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+            using RegistryKey regKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
+            using RegistryKey subKey = regKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
             String[] subkeyNames = subKey.GetSubKeyNames();
             
             foreach (string subkeyName in subkeyNames)
             {
-                RegistryKey appKey = subKey.OpenSubKey(subkeyName);
+                using RegistryKey appKey = subKey.OpenSubKey(subkeyName);
                 displayName = (string)appKey.GetValue("DisplayName");
                 publisher = (string)appKey.GetValue("Publisher");
                 displayVersion = (string)appKey.GetValue("DisplayVersion");
@@ -142,7 +142,7 @@ namespace utilities
                     try
                     {
                         displayName = (string)appKey.GetValue("DisplayName");
-                        DisplayVersion = appKey.GetValue("DisplayVersion").ToString();
+                        DisplayVersion = appKey.GetValue("DisplayVersion")?.ToString();
                         appKey.Close();
                         appKey = null;
                         if (appName.Equals(displayName))
@@ -188,7 +188,7 @@ namespace utilities
 
         public static string GetCurrentProcessFileName()
         {
-            System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess();
+            using System.Diagnostics.Process p = System.Diagnostics.Process.GetCurrentProcess();
             return p?.MainModule?.FileName;
         }
     }
