@@ -15,7 +15,7 @@ namespace utilities
 
         public static bool StopServcie(string serviceName)
         {
-            ServiceController chilpS = new ServiceController(serviceName);
+            using ServiceController chilpS = new ServiceController(serviceName);
             try
             {               
                 if (chilpS.Status == ServiceControllerStatus.Running)
@@ -35,7 +35,7 @@ namespace utilities
 
         public static bool StartService(string serviceName)
         {
-            ServiceController chilpS = new ServiceController(serviceName);
+            using ServiceController chilpS = new ServiceController(serviceName);
             try
             {
                 if (chilpS.Status == ServiceControllerStatus.Stopped)
@@ -67,6 +67,10 @@ namespace utilities
                         service = serviceControllers[index];                    
                         succeed = true;
                     }
+                    else
+                    {
+                        serviceControllers[index].Dispose();
+                    }
                 }
             }
             catch (Exception ex)
@@ -88,6 +92,7 @@ namespace utilities
                     {
                         running = true;
                     }
+                    service.Dispose();
                 }
             }
             catch (Exception ex)
