@@ -143,8 +143,8 @@ namespace utilities
                 try
                 {
                     string appName = (DorviNor.MainOSContents.WinServiceAppName ?? string.Empty).Replace("\\", "\\\\").Replace("'", "\\'");
-                    ManagementObjectSearcher objProducts = new ManagementObjectSearcher("SELECT * FROM Win32_Product where Name = '" + appName + "'");
-                    ManagementObjectCollection result_products = objProducts.Get();
+                    using ManagementObjectSearcher objProducts = new ManagementObjectSearcher("SELECT * FROM Win32_Product where Name = '" + appName + "'");
+                    using ManagementObjectCollection result_products = objProducts.Get();
                     if (result_products != null)
                     {
                         foreach (ManagementObject prod in result_products)
