@@ -435,7 +435,7 @@ namespace utilities
 				}
 				else if (string.Compare(kind, "DWord", true) == 0)
 				{
-					registryKey.SetValue(name, uint.Parse(value), RegistryValueKind.DWord);
+					registryKey.SetValue(name, unchecked((int)uint.Parse(value)), RegistryValueKind.DWord);
 				}
 				else if (string.Compare(kind, "MultiString", true) == 0)
 				{
@@ -468,7 +468,7 @@ namespace utilities
 			}
 			try
 			{
-				object values = registryKey.GetValue(valueName);
+				object values = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 				RegistryValueKind kind = registryKey.GetValueKind(valueName);
 				registryKey.SetValue(newValueName, values, kind);
 				registryKey.DeleteValue(valueName, false);
@@ -554,7 +554,7 @@ namespace utilities
 			{
 				foreach (string valueName in sourceKey.GetValueNames())
 				{
-					object objValue = sourceKey.GetValue(valueName);
+					object objValue = sourceKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 					RegistryValueKind valKind = sourceKey.GetValueKind(valueName);
 					destinationKey.SetValue(valueName, objValue, valKind);
 				}
@@ -563,7 +563,12 @@ namespace utilities
 				{
 					RegistryKey sourceSubKey = sourceKey.OpenSubKey(sourceSubKeyName);
 					RegistryKey destSubKey = destinationKey.CreateSubKey(sourceSubKeyName);
-					RecurseCopyKey(sourceSubKey, destSubKey);
+					if (!RecurseCopyKey(sourceSubKey, destSubKey))
+					{
+						sourceKey.Close();
+						destinationKey.Close();
+						return false;
+					}
 				}
 				sourceKey.Close();
 				destinationKey.Close();
@@ -659,7 +664,7 @@ namespace utilities
 			{
 				if (IsKeyValueExist(registryKey, keyname))
 				{
-					object curValue = registryKey.GetValue(keyname);
+					object curValue = registryKey.GetValue(keyname, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 					RegistryValueKind curValueKind = registryKey.GetValueKind(keyname);
 
 					switch (curValueKind)

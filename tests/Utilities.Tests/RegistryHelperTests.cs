@@ -47,6 +47,13 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void SetKeyValue_TakesADWordAboveTheSignedMaximum()
+        {
+            Assert.True(RegistryHelper.SetKeyValue(_key, "DWord", "4294967295", "DWord"));
+            Assert.True(RegistryHelper.IsKeyValueEqual(_key, "DWord", "4294967295", "DWord"));
+        }
+
+        [Fact]
         public void BadValues_AreRefusedWithoutThrowing()
         {
             Assert.False(RegistryHelper.SetKeyValue(_key, "d", "not a number", "DWord"));
@@ -91,6 +98,28 @@ namespace Utilities.Tests
             {
                 Assert.Equal("top", _key.OpenSubKey(name).GetValue("v"));
                 Assert.Equal("child", _key.OpenSubKey(name + @"\key1-1").GetValue("w"));
+            }
+        }
+
+        [Fact]
+        public void RenameSubKey_KeepsTheSourceWhenAChildIsNotCopied()
+        {
+            _key.CreateSubKey(@"key1\a\b").Close();
+            using (RegistryKey key2 = _key.CreateSubKey("key2"))
+            {
+                // a volatile key takes no lasting subkey: key1\a\b cannot be copied below it
+                key2.CreateSubKey("a", RegistryKeyPermissionCheck.Default, RegistryOptions.Volatile).Close();
+            }
+            try
+            {
+                Assert.False(RegistryHelper.RenameSubKey(_key, "key1", "key2"));
+                Assert.True(RegistryHelper.IsSubKeyExist(_key, "key1"));
+            }
+            finally
+            {
+                // Mono's registry removes no tree that holds a volatile key
+                _key.OpenSubKey("key2", true).DeleteSubKey("a");
+                _key.DeleteSubKey("key2");
             }
         }
 
