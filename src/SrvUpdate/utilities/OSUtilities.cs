@@ -84,6 +84,7 @@ namespace utilities
         private static bool _cachedOSLetter = false;
         private static string _OSDriveRoot = String.Empty;
         private static object _obj = new object();
+        private static object _shutdownLock = new object();
         private const int SYSTEMSHUTDOWN_TIMEOUTSECOND = 4;
 
         public static void RegisterSystemChangedEvent(SystemChangedEventHandler handler)
@@ -122,12 +123,15 @@ namespace utilities
 
         public static void Shutdown(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
         {
-            manualEvent = new ManualResetEvent(false);
-            if (_isShutdownInitiated)
+            lock (_shutdownLock)
             {
-                return;
+                if (_isShutdownInitiated)
+                {
+                    return;
+                }
+                _isShutdownInitiated = true;
+                manualEvent = new ManualResetEvent(false);
             }
-            _isShutdownInitiated = true;
             LogWrapper.Logger.Info("Shutdown request raised");
 
             if (SystemChanged != null)
@@ -148,12 +152,15 @@ namespace utilities
 
         public static void Reboot(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
         {
-            manualEvent = new ManualResetEvent(false);
-            if (_isShutdownInitiated)
+            lock (_shutdownLock)
             {
-                return;
+                if (_isShutdownInitiated)
+                {
+                    return;
+                }
+                _isShutdownInitiated = true;
+                manualEvent = new ManualResetEvent(false);
             }
-            _isShutdownInitiated = true;
             LogWrapper.Logger.Info("Reboot request raised");
 
             if (SystemChanged != null)
@@ -599,7 +606,7 @@ namespace utilities
         {
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
 
-            bool bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, UefiVar_User_LengthMax);
+            bool bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_User, UefiVar_User_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_User_LengthMax));
             if (bSucceeded)
             {
                 LogWrapper.Logger.Info(String.Format("{0} has been set as {1}", UefiVar_User, byteArray.ToString()));
@@ -644,7 +651,7 @@ namespace utilities
 
             try
             {
-                bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, UefiVar_BcURL_LengthMax);
+                bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(UefiVar_BcURL, UefiVar_BcURL_Guid, byteArray, (uint)Math.Min(byteArray.Length, UefiVar_BcURL_LengthMax));
                 if (!bSucceeded)
                     LogWrapper.Logger.Error("Cannot set uefi variable csosbaseurl");
             }
