@@ -44,8 +44,18 @@ namespace utilities
                             AppWindow.Activate();
                         }
 
-                        await RunCaptureScreens(viewName);
-                        captureJobDoneSignal.Set();
+                        try
+                        {
+                            await RunCaptureScreens(viewName);
+                        }
+                        catch (Exception ex)
+                        {
+                            LogWrapper.Logger.Error("Failed to capture screens of " + viewName + " with exception: " + ex);
+                        }
+                        finally
+                        {
+                            captureJobDoneSignal.Set();
+                        }
                     }),
                     DispatcherPriority.Send);
 
