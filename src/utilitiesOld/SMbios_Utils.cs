@@ -17,7 +17,7 @@ namespace utilities
         public static string getBIOSTableString(IntPtr startPtr, int stringIndex)
         {
             string s = string.Empty;
-            for (int i = 1; i < stringIndex; i++)
+            for (int i = 1; i <= stringIndex; i++)
             {
                 s = Marshal.PtrToStringAnsi(startPtr);
                 startPtr = startPtr + s.Length + 1;
@@ -67,7 +67,7 @@ namespace utilities
 
             rawingInfo = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
             IntPtr startOffSet = new IntPtr(Ptr.ToInt64() + 0x8);
-            IntPtr lastOffSet = new IntPtr(Ptr.ToInt64() + rawingInfo.Length);
+            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawingInfo.Length);
             while (isValidDataSpace(startOffSet, typeof(WinAPI.SMBIOSHEADER), lastOffSet) == true)
             {
                 sMBIOSHEADER = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
@@ -77,7 +77,7 @@ namespace utilities
                     oemString = (WinAPI.OEMString)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.OEMString));
                     IntPtr oemStringPtr = startOffSet + (int)oemString.Length;
                     string stringData = string.Empty;
-                    for (int i = 1; i < oemString.Count; i++)
+                    for (int i = 1; i <= oemString.Count; i++)
                     {
                         stringData = getBIOSTableString(oemStringPtr, i);
                         if (stringData.StartsWith("1"))
@@ -139,7 +139,7 @@ namespace utilities
                 return false;
             }
             IntPtr Ptr = Marshal.AllocHGlobal(sz);
-            WinAPI.GetSystemFirmwareTable(provider, 0, Ptr, sz);
+            WinAPI.GetSystemFirmwareTable(provider, table, Ptr, sz);
             if (Marshal.GetLastWin32Error() != 0)
             {
                 LogWrapper.Logger.Error(String.Format("isExcaliburCapableBIOS GetSystemFirmwareTable failed. Last Win32 Error {0}",Marshal.GetLastWin32Error()));
@@ -272,7 +272,7 @@ namespace utilities
 
             rawingInfo = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
             IntPtr startOffSet = new IntPtr(Ptr.ToInt64() + 0x8);
-            IntPtr lastOffSet = new IntPtr(Ptr.ToInt64() + rawingInfo.Length);
+            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawingInfo.Length);
             while (startOffSet.ToInt64() < lastOffSet.ToInt64())
             {
                 byte[] buf = new byte[1];

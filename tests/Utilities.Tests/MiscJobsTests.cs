@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
+using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DorviNor;
@@ -148,6 +150,24 @@ namespace Utilities.Tests
             await ScreenCapturer.Main.CaptureEnglishUSCulture("Scan");
 
             Assert.Equal(new[] { "Activate", "All Home", "Scan ar-AE,zh-CN,zh-TW,el-GR,he-IL,en-US", "Scan ar-AE,he-IL", "Scan en-US" }, window.Calls);
+        }
+
+        [Fact]
+        public void SmbiosTableString_IsTheStringOfTheIndexGiven()
+        {
+            // the string set of an OEM strings structure, as it follows the formatted area
+            byte[] strings = Encoding.ASCII.GetBytes("Torritix\0" + "1[5B1]@@@\0\0");
+            IntPtr ptr = Marshal.AllocHGlobal(strings.Length);
+            try
+            {
+                Marshal.Copy(strings, 0, ptr, strings.Length);
+                Assert.Equal("Torritix", SMbios_utils.getBIOSTableString(ptr, 1));
+                Assert.Equal("1[5B1]@@@", SMbios_utils.getBIOSTableString(ptr, 2));
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(ptr);
+            }
         }
 
         public class Counter : Singleton<Counter>
