@@ -282,6 +282,27 @@ namespace Utilities.Tests
         }
 
         [Fact]
+        public void GetBIOSVersion_IsNullWhenTheBiosHoldsNoVersion()
+        {
+            string machine = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
+            string bare = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".xml");
+            File.WriteAllText(bare, "<wmi><instance class=\"Win32_BIOS\"><property name=\"SMBIOSBIOSVersion\"/></instance></wmi>");
+            Environment.SetEnvironmentVariable("WMI_REPOSITORY", bare);
+            // the class reads the version once: a domain of its own reads it again
+            AppDomain domain = AppDomain.CreateDomain("bios", null, AppDomain.CurrentDomain.SetupInformation);
+            try
+            {
+                domain.DoCallBack(() => Assert.Null(HardwareInfo.GetBIOSVersion()));
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+                Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
+                File.Delete(bare);
+            }
+        }
+
+        [Fact]
         public void GetAllDeviceInfo_ListsEachPnpDeviceWithItsHardwareIds()
         {
             List<DevInfo> devices = HardwareInfo.GetAllDeviceInfo();

@@ -38,10 +38,17 @@ namespace utilities
         {
             if (BIOSVersion == null)
             {
-                ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("Select * from Win32_BIOS");
-                foreach (ManagementObject moItem in moSearcher.Get())
+                try
                 {
-                    BIOSVersion = moItem.GetPropertyValue("SMBIOSBIOSVersion").ToString();
+                    ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("Select * from Win32_BIOS");
+                    foreach (ManagementObject moItem in moSearcher.Get())
+                    {
+                        BIOSVersion = moItem.GetPropertyValue("SMBIOSBIOSVersion")?.ToString();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    LogWrapper.Logger.Error("Failed to get the BIOS version with exception: " + ex);
                 }
             }
         }
@@ -105,7 +112,7 @@ namespace utilities
         public static SystemVersion GetCurrentOSVersion()
         {
             SystemVersion version = new SystemVersion();
-            RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            using RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
             if (rk != null)
             {
                 object tempValue = null;
@@ -205,7 +212,7 @@ namespace utilities
             var statusList = new List<int>();
             try
             {
-                RegistryKey rk = Registry.LocalMachine.OpenSubKey(RAID_SCSI_CHECK_PATH, false);
+                using RegistryKey rk = Registry.LocalMachine.OpenSubKey(RAID_SCSI_CHECK_PATH, false);
                 if (rk?.SubKeyCount > 0)
                 {
                     foreach (var sub in rk.GetSubKeyNames())
