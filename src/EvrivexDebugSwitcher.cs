@@ -213,8 +213,9 @@ namespace utilities
         public static bool FlushMailboxDataAtOnceIfChanged(bool defaultValue)
         {
             bool curValue;
+            using System.Diagnostics.Process currentProcess = System.Diagnostics.Process.GetCurrentProcess();
 
-            if (System.Diagnostics.Process.GetCurrentProcess().MainModule.FileName.EndsWith("\\TorritixSupportAssistRemedationService.exe"))
+            if (currentProcess.MainModule.FileName.EndsWith("\\TorritixSupportAssistRemedationService.exe"))
             {
                 curValue = EvrivexDebugSwitcher.getKeyAsBoolean(EvrivexDebugSwitcher.Agent_Debug_HKLM_Regsitry_Entry,
                                                            "FlushMailboxDataAtOnceIfChanged",
