@@ -125,6 +125,7 @@ namespace utilities
                 {
                     LogWrapper.Logger.Info("Sosenable  no name and value");
                 }
+                Services_regKey.Close();
             }
             else
             {
@@ -194,6 +195,7 @@ namespace utilities
                     LogWrapper.Logger.Info("Agent registrykey create error");
                 }
             }
+            Agent_regKey?.Close();
 
             return returnFlag;
         }
@@ -217,6 +219,10 @@ namespace utilities
             {
                 LogWrapper.Logger.Info("Sosenable registrykey create error");
                 return;
+            }
+            finally
+            {
+                Services_regKey?.Close();
             }
             LogWrapper.Logger.Info("Sosenablecount registrykey reset");
         }
@@ -265,6 +271,7 @@ namespace utilities
                     return DisableTiems;
                 }
             }
+            Agent_regKey?.Close();
 
             return DisableTiems;
         }
@@ -293,7 +300,10 @@ try            {                Services_regKey = Registry.LocalMachine.OpenSubK
                     }
                 }
                 if (bName)                {                    if (Int32.TryParse(Services_regKey.GetValue(RegistryContents.EnableSosCount).ToString(), out Times))                    {                        Times += 1;                        LogWrapper.Logger.Info("Sosenable set count:" + Times);                    }                    else                    {                        Times = 1;                        LogWrapper.Logger.Info("Sosenable count error reset 1");                    }                }                else                {                    Times = 1;                    LogWrapper.Logger.Info("Change SOS no key reset to 1");                }
-            Services_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
+            using (Services_regKey)
+            {
+                Services_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
+            }
 return true;
 }
 #endregion AgentRegistry
