@@ -117,9 +117,10 @@ namespace Utilities.Tests
             }
             finally
             {
-                // Mono's registry removes no tree that holds a volatile key
+                // Mono's registry removes no tree that holds a volatile key, and keeps the key above it until removed once more
                 _key.OpenSubKey("key2", true).DeleteSubKey("a");
                 _key.DeleteSubKey("key2");
+                Registry.CurrentUser.DeleteSubKeyTree(_path);
             }
         }
 
