@@ -55,10 +55,11 @@ namespace utilities
         public static List<DevInfo> GetAllDeviceInfo()
         {
             List<DevInfo> DevInfoList = new List<DevInfo>();
-            ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
+            using ManagementObjectSearcher moSearcher = new ManagementObjectSearcher("Select * from Win32_PnPEntity");
             if (moSearcher != null)
             {
-                foreach (ManagementObject mo in moSearcher.Get())
+                using ManagementObjectCollection devices = moSearcher.Get();
+                foreach (ManagementObject mo in devices)
                 {
                     Object o = mo.GetPropertyValue("Name");
                     string Name = null; if (o != null) Name = o.ToString();
