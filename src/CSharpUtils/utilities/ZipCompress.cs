@@ -82,6 +82,10 @@ namespace utilities
             {
                 this.dirPrefix = prefixDir.TrimEnd('\\') + "\\";
             }
+            else
+            {
+                this.dirPrefix = string.Empty;
+            }
 
             try
             {
@@ -304,6 +308,10 @@ namespace utilities
                 if (Xceed.Zip.QuickZip.GetZipContents(zipFilePath, "*").Any(zipItem => zipItem.Encrypted == true))
                 {
                     Xceed.Zip.QuickZip.Unzip(zipFilePath, extractPath, password, overWriteExistingFiles, true, true, "*");
+                }
+                else
+                {
+                    Xceed.Zip.QuickZip.Unzip(zipFilePath, extractPath, overWriteExistingFiles, true, true, "*");
                 }
             }
         }
