@@ -194,7 +194,10 @@ namespace utilities
                 {
                     if (forceClean)
                     {
-                        DeleteDirQuietly(path, true);
+                        if (!DeleteDirQuietly(path, true))
+                        {
+                            return false;
+                        }
                         Directory.CreateDirectory(path);
                     }
                 }
@@ -345,7 +348,7 @@ namespace utilities
                         {
                             using (FileStream targetFileStream = new FileStream(targetFile, FileMode.OpenOrCreate))
                             {
-                                using (FileStream sourceFileStream = new FileStream(sourceFile, FileMode.Open))
+                                using (FileStream sourceFileStream = new FileStream(sourceFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                                 {
                                     sourceFileStream.CopyTo(targetFileStream);
                                 }
@@ -404,6 +407,7 @@ namespace utilities
         public static bool CopyDirectory(string srcDirPath, string destDirPath)
         {
             bool bRet = false;
+            bool bHasError = false;
             try
             {
                 if (string.IsNullOrWhiteSpace(srcDirPath) || string.IsNullOrWhiteSpace(destDirPath))
@@ -419,15 +423,21 @@ namespace utilities
 
                 foreach (string file in Directory.GetFiles(srcDirPath))
                 {
-                    CopyFile(file, Path.Combine(destDirPath, Path.GetFileName(file)));
+                    if (!CopyFile(file, Path.Combine(destDirPath, Path.GetFileName(file))))
+                    {
+                        bHasError = true;
+                    }
                 }
 
                 foreach (string folder in Directory.GetDirectories(srcDirPath))
                 {
-                    CopyDirectory(folder, Path.Combine(destDirPath, Path.GetFileName(folder)));
+                    if (!CopyDirectory(folder, Path.Combine(destDirPath, Path.GetFileName(folder))))
+                    {
+                        bHasError = true;
+                    }
                 }
 
-                bRet = true;
+                bRet = !bHasError;
             }
             catch (Exception ex)
             {
@@ -515,7 +525,7 @@ namespace utilities
             {
                 if (string.IsNullOrEmpty(parent)) return string.Empty;
 
-                string tmpPath = Path.Combine(parent, prefix + Path.GetFileNameWithoutExtension(Path.GetTempFileName()));
+                string tmpPath = Path.Combine(parent, prefix + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()));
                 return CreateDirQuietly(tmpPath, true) ? tmpPath : string.Empty;
             }
             catch (Exception ex)
@@ -675,7 +685,7 @@ namespace utilities
     public class MainOSPartition
     {
         private static readonly string EXCALIBUR_TORRITIX_NAME = @"Torritix";
-        private static readonly string EXCALIBUR_PROGRAMFILES_FOLDER = Path.Combine(Environment.GetEnvironmentVariable("ProgramW6432"), EXCALIBUR_TORRITIX_NAME);
+        private static readonly string EXCALIBUR_PROGRAMFILES_FOLDER = Path.Combine(Environment.GetEnvironmentVariable("ProgramW6432") ?? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), EXCALIBUR_TORRITIX_NAME);
         private static readonly string EXCALIBUR_PROMGRAMDATA_FOLDER = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), EXCALIBUR_TORRITIX_NAME);
         private static readonly string EXCALIBUR_PROGRAMFILES_EN_NAME = $"Program Files{Path.DirectorySeparatorChar}{EXCALIBUR_TORRITIX_NAME}";
         private static readonly string EXCALIBUR_PROGRAMFILES_ROOT = new DirectoryInfo(EXCALIBUR_PROGRAMFILES_FOLDER).Root.ToString();
