@@ -11,7 +11,7 @@ namespace Utilities.Tests
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "AppSessionTests-" + Guid.NewGuid().ToString("N"));
         private readonly string _session;
         private readonly string _file;
-        // Looking for a session file, the manager creates its default folder under the common application data.
+        // The manager's default session folder lies under the common application data: remove it if a test made it.
         private static readonly string CommonFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "OS Recovery Tool");
         private readonly bool _commonFolderExisted = Directory.Exists(CommonFolder);
 
@@ -89,6 +89,16 @@ namespace Utilities.Tests
             Assert.True(manager.RemoveSessionFile());
             Assert.False(File.Exists(_file));
             Assert.Equal(string.Empty, manager.CurrentSessionFileFullPath);
+        }
+
+        [Fact]
+        public void ASessionFilePathSetOnTheManager_IsWhereSessionsAreSaved()
+        {
+            Directory.CreateDirectory(_session);
+            var manager = new AppSessionManager { CurrentSessionFileFullPath = _file };
+
+            Assert.True(manager.ResetSessionId("backup", "abc"));
+            Assert.Equal("abc", (string)XDocument.Load(_file).Root.Element("Application").Attribute("SessionId"));
         }
 
         [Fact]
@@ -199,6 +209,17 @@ namespace Utilities.Tests
             Assert.Equal(0, FileUtils.GetDirectorySize(new DirectoryInfo(Path.Combine(_dir, "missing"))));
             Assert.False(FileUtils.CopyDirectory(Path.Combine(_dir, "missing"), copy));
             Assert.False(FileUtils.CopyDirectoryQuietly(Path.Combine(_dir, "missing"), quietCopy));
+        }
+
+        [Fact]
+        public void CopyDirectory_CopiesTheRest_ButFailsWhenAFileDeepDownFailsToCopy()
+        {
+            FileWith(Path.Combine("src", "a.txt"), "1");
+            FileWith(Path.Combine("src", "sub", "b.txt"), "2");
+            Directory.CreateDirectory(Path.Combine(_dir, "copy", "sub", "b.txt"));
+
+            Assert.False(FileUtils.CopyDirectory(Path.Combine(_dir, "src"), Path.Combine(_dir, "copy")));
+            Assert.Equal("1", File.ReadAllText(Path.Combine(_dir, "copy", "a.txt")));
         }
 
         [Fact]

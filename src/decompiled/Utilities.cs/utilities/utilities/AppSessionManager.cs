@@ -47,7 +47,7 @@ namespace utilities
             {
                 if (!string.IsNullOrWhiteSpace(value))
                 {
-                    _currentSessionFolder = value;
+                    _currentSessionFolder = Path.GetDirectoryName(value);
                 }
             }
         }
@@ -72,7 +72,7 @@ namespace utilities
             try
             {
                 string sessionFileFullPath = GetSessionFileFullPath(saveSessionFileFolder);
-                _currentSessionFolder = saveSessionFileFolder;
+                _currentSessionFolder = Path.GetDirectoryName(sessionFileFullPath);
                 if (File.Exists(sessionFileFullPath))
                 {
                     loadSessionData(sessionFileFullPath);
@@ -93,7 +93,7 @@ namespace utilities
         {
             try
             {
-                return File.Exists(GetSessionFileFullPath(SessionXMLPath));
+                return File.Exists(CurrentSessionFileFullPath);
             }
             catch (Exception ex)
             {
