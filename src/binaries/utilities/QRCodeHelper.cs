@@ -163,7 +163,7 @@ namespace utilities
 				{
 					Directory.CreateDirectory(Path.GetDirectoryName(fileName));
 				}
-				Image image = GenerateQRCodeToImage(text, width, height, margin, characterSet, disableECI, errorLevel);
+				using Image image = GenerateQRCodeToImage(text, width, height, margin, characterSet, disableECI, errorLevel);
 				if (image == null)
 				{
 					return false;

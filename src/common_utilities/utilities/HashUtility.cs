@@ -162,7 +162,10 @@ namespace utilities
         {
             if (md5Hash == null)
             {
-                md5Hash = MD5.Create();
+                using (MD5 md5 = MD5.Create())
+                {
+                    return GetMd5Hash(input, md5);
+                }
             }
 
             if (string.IsNullOrEmpty(input))
@@ -202,7 +205,10 @@ namespace utilities
         {
             if (md5Hash == null)
             {
-                md5Hash = MD5.Create();
+                using (MD5 md5 = MD5.Create())
+                {
+                    return VerifyMd5Hash(input, hash, md5);
+                }
             }
 
             if (string.IsNullOrEmpty(input) || string.IsNullOrEmpty(hash))

@@ -17,8 +17,8 @@ namespace utilities
                 {
                     File.Delete(versionFile);
                 }
-                FileStream fs = new FileStream(versionFile, FileMode.OpenOrCreate);
-                StreamWriter sw = new StreamWriter(fs);
+                using FileStream fs = new FileStream(versionFile, FileMode.OpenOrCreate);
+                using StreamWriter sw = new StreamWriter(fs);
                 sw.WriteLine("The OS version:" + SystemInfo.GetOsVer());
                 sw.Write("The wim Version:" + wimVersion);
                 sw.Flush();
@@ -43,8 +43,8 @@ namespace utilities
                 {
                     File.Delete(versionFile);
                 }
-                FileStream fs = new FileStream(versionFile, FileMode.OpenOrCreate);
-                StreamWriter sw = new StreamWriter(fs);
+                using FileStream fs = new FileStream(versionFile, FileMode.OpenOrCreate);
+                using StreamWriter sw = new StreamWriter(fs);
                 sw.WriteLine("The OS version:" + osVersion);
                 sw.Write("The wim Version:" + wimVersion);
                 sw.Flush();
