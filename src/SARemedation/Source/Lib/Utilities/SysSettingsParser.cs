@@ -124,6 +124,7 @@ namespace utilities
             this._spSettings = new Dictionary<string, string>();
 
             var merge = new Dictionary<string, string>();
+            bool loaded = false;
             var paths = new List<string>();
             paths.Add(baseSettingsPath);
             paths.Add(overrideSettingsPath);
@@ -176,7 +177,7 @@ namespace utilities
                             }
                         }
                     }
-
+                    loaded = true;
                 }
                 catch (Exception ex)
                 {
@@ -203,7 +204,7 @@ namespace utilities
                 _sysSettings = new ConcurrentDictionary<string, string>(merge, StringComparer.OrdinalIgnoreCase);
             }
 
-            return true;
+            return loaded;
         }
 
         private List<Platform> QuerySettings(XDocument doc, string platform)

@@ -162,6 +162,7 @@ namespace utilities
                                         Url = r.Value,
                                     }).ToList()
                          };
+                values = values.ToList();
             }
             catch (Exception ex)
             {
