@@ -43,6 +43,9 @@ namespace DorviNor {
                             int iComma1 = url.IndexOf(retStr);
 
                             int iComma2 = url.IndexOf('&', iComma1);
+                            if (iComma2 < 0) {
+                                iComma2 = url.Length;
+                            }
                             ret.Append(url.Substring(iComma1 + retStr.Length, iComma2 - iComma1 - retStr.Length));
                             ret.Append("\n");
                         } catch (System.Exception ex) {
