@@ -123,8 +123,9 @@ namespace utilities
                     }
                     gen_filenode_by_path(dir_t.FullName, pref, ignore_path);
                 }// try
-                catch (System.Exception)
+                catch (System.Exception ex)
                 {
+                    LogWrapper.Logger.Error("gen manifest xml, skipped " + dir_t.FullName + ": " + ex.Message);
                 }// catch
             }//foreach
         }//method
