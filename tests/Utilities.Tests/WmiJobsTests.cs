@@ -211,10 +211,7 @@ namespace Utilities.Tests
         [Fact]
         public void UsbInsertionWatcher_CallsItsListenerOnceWhenAUsbHubArrives()
         {
-            string machine = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "wmi-machine.xml");
-            string copy = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.Copy(machine, copy);
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", copy);
+            string copy = ServeChangedMachine(machine => { });
             int calls = 0;
             EventArrivedEventHandler listener = (sender, e) => Interlocked.Increment(ref calls);
             ManagementEventWatcher watcher = Drive_Utilities.CreateUsbDeviceInsertionWatcher();
@@ -232,8 +229,7 @@ namespace Utilities.Tests
             finally
             {
                 Drive_Utilities.DisposeWmiEventWatcher(ref watcher);
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
-                File.Delete(copy);
+                StopServing(copy);
             }
         }
 
@@ -284,10 +280,8 @@ namespace Utilities.Tests
         [Fact]
         public void GetBIOSVersion_IsNullWhenTheBiosHoldsNoVersion()
         {
-            string machine = Environment.GetEnvironmentVariable("WMI_REPOSITORY");
-            string bare = Path.Combine(Path.GetTempPath(), "wmi-" + Guid.NewGuid().ToString("N") + ".xml");
-            File.WriteAllText(bare, "<wmi><instance class=\"Win32_BIOS\"><property name=\"SMBIOSBIOSVersion\"/></instance></wmi>");
-            Environment.SetEnvironmentVariable("WMI_REPOSITORY", bare);
+            string copy = ServeChangedMachine(machine => machine.Descendants("property").First(p => (string)p.Attribute("name") == "SMBIOSBIOSVersion")
+                .ReplaceWith(Prop("SMBIOSBIOSVersion", null, null)));
             // the class reads the version once: a domain of its own reads it again
             AppDomain domain = AppDomain.CreateDomain("bios", null, AppDomain.CurrentDomain.SetupInformation);
             try
@@ -297,8 +291,7 @@ namespace Utilities.Tests
             finally
             {
                 AppDomain.Unload(domain);
-                Environment.SetEnvironmentVariable("WMI_REPOSITORY", machine);
-                File.Delete(bare);
+                StopServing(copy);
             }
         }
 
