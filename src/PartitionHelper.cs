@@ -553,7 +553,7 @@ namespace utilities
                 if (partition_obj != null)
                 {
                     pos.assign(partition_obj);
-                    SymlnkBroker.mksymlnk(pos, default_mp_esp, (string)null, true);
+                    SymlnkBroker.mksymlnk(pos, default_mp_esp, null, true);
                     access_path = default_mp_esp;
                     return;
                 }

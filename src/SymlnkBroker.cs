@@ -479,7 +479,7 @@ namespace utilities
 
             if (pos != null)
             {
-                mksymlnk(pos, mountpoint, (string)null, true);
+                mksymlnk(pos, mountpoint, null, true);
             }
         }
 
@@ -594,7 +594,7 @@ namespace utilities
                     posList.ForEach(p => Logger.Info("mk_winre_lnk() Found WINRE :" + p));
                 }
                 pos = posList[0];
-                mksymlnk(pos, mountpoint, (string)null, true);
+                mksymlnk(pos, mountpoint, null, true);
             }
             else
             {
@@ -636,7 +636,7 @@ namespace utilities
                     posList.ForEach(p => Logger.Info("mk_image_lnk() Found Image :" + p));
                 }
                 pos = posList[0];
-                mksymlnk(pos, mountpoint, (string)null, true);
+                mksymlnk(pos, mountpoint, null, true);
             }
             else
             {
@@ -869,7 +869,7 @@ namespace utilities
             {
                 throw new Exception("Cannot find the disk number or partition number of the Image.");
             }
-            mksymlnk(pos, mountpoint, (string)null, true);
+            mksymlnk(pos, mountpoint, null, true);
         }
 
         /// <summary>
