@@ -842,17 +842,17 @@ namespace utilities
             {
                 throw new Exception("Image not found");
             }
-            string strESPParPosScope = "\\\\.\\ROOT\\Microsoft\\Windows\\Storage";
-            string strESPParPosClass = "MSFT_Partition";
-            ManagementClass mmc_partition = new ManagementClass(strESPParPosScope + ":" + strESPParPosClass);
+            string mgmt_scope_str = "\\\\.\\ROOT\\Microsoft\\Windows\\Storage";
+            string mgmt_class_str = "MSFT_Partition";
+            ManagementClass mmc_partition = new ManagementClass(mgmt_scope_str + ":" + mgmt_class_str);
             bool found = false;
             foreach (ManagementObject partition in mmc_partition.GetInstances())
             {
-                object objGptType = partition["Guid"];
-                if (objGptType != null)
+                object objGuid = partition["Guid"];
+                if (objGuid != null)
                 {
-                    string gptType = objGptType.ToString();
-                    if (gptType != string.Empty && deviceID.IndexOf(gptType) > 0)
+                    string partGuid = objGuid.ToString();
+                    if (partGuid != string.Empty && deviceID.IndexOf(partGuid) > 0)
                     {
                         object objDiskNum = partition["DiskNumber"];
                         object objPartNum = partition["PartitionNumber"];
