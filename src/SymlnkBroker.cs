@@ -654,7 +654,7 @@ namespace utilities
             Logger.Debug("FindPartObjects() enter gptType:" + str_gpt_t + ", targetLabel:" + targetLabel + ", keyfiles:" + InnerUtils.List2Str(keyfiles));
 
             List<PartitionPos> posList = new List<PartitionPos>();
-            ManagementObject tmpMMOBJ;
+            ManagementObject partObj;
             ManagementObject volObj;
             string mgmt_scope_str = "\\\\.\\ROOT\\Microsoft\\Windows\\Storage";
             string mgmt_class_str = "MSFT_PartitionToVolume";
@@ -673,7 +673,7 @@ namespace utilities
 
                 foreach (ManagementObject volPartPair in mgmt_vol_part_class.GetInstances())
                 {
-                    tmpMMOBJ = null;
+                    partObj = null;
                     pos = null;
                     volObj = null;
                     volLabel = null;
@@ -682,8 +682,8 @@ namespace utilities
 
                     try
                     {
-                        tmpMMOBJ = new ManagementObject(new ManagementPath(volPartPair["Partition"].ToString()));
-                        if (null == tmpMMOBJ)
+                        partObj = new ManagementObject(new ManagementPath(volPartPair["Partition"].ToString()));
+                        if (null == partObj)
                         {
                             Logger.Warn("FindPartObjects() Failed to convert to partition object!");
                             continue;
@@ -697,7 +697,7 @@ namespace utilities
 
                     try
                     {
-                        pos = new PartitionPos(tmpMMOBJ);
+                        pos = new PartitionPos(partObj);
                         Logger.Debug("FindPartObjects() Current Partition :" + pos);
                     }
                     catch (Exception ex)
@@ -706,7 +706,7 @@ namespace utilities
                         continue;
                     }
 
-                    curGptTypeStr = (string)tmpMMOBJ["GptType"];
+                    curGptTypeStr = (string)partObj["GptType"];
 
                     if (chk_gpt_t)
                     {
@@ -783,15 +783,15 @@ namespace utilities
                 else if( ((null != keyfiles) &&(0 < keyfiles.Count)) || SOSProfile.TORRITIX_SUPPORT_OEM_GUID.Equals(targetGptType))
                 {
                     Logger.Warn("FindPartObjects() failed to find by MSFT_PartitionToVolume without key files! Try find_comp_by_files... GptType: " + str_gpt_t);
-                    tmpMMOBJ = find_comp_by_files(keyfiles, targetGptType);
+                    partObj = find_comp_by_files(keyfiles, targetGptType);
 
-                    if (null == tmpMMOBJ)
+                    if (null == partObj)
                     {
                         Logger.Warn("FindPartObjects() failed to find by both MSFT_PartitionToVolume and find_comp_by_files!");
                     }
                     else
                     {
-                        pos = new PartitionPos(tmpMMOBJ);
+                        pos = new PartitionPos(partObj);
                         Logger.Info("FindPartObjects() find_comp_by_files found. Current Partition :" + pos);
                         posList.Add(pos);
                     }
