@@ -319,7 +319,6 @@ namespace utilities
 
             string mgmt_scope_str = "\\\\.\\ROOT\\Microsoft\\Windows\\Storage";
             string mgmt_class_str = "MSFT_Partition";
-            string p_path_fmt = disk_part_path_fmt;
             ManagementObject found = null;
             bool ok;
             string now_gpttype;
@@ -332,7 +331,7 @@ namespace utilities
                     ok = true;
                     foreach (string p in paths)
                     {
-                        if (!isTargetExist(string.Format(p_path_fmt, Convert.ToInt32(part["DiskNumber"]), Convert.ToInt32(part["PartitionNumber"]), p)))
+                        if (!isTargetExist(string.Format(disk_part_path_fmt, Convert.ToInt32(part["DiskNumber"]), Convert.ToInt32(part["PartitionNumber"]), p)))
                         {
                             ok = false;
                             break;
@@ -374,9 +373,7 @@ namespace utilities
 
         public static string getGuidStr(Guid guid)
         {
-            Guid parInvalid = Guid.Empty;
-
-            if (!parInvalid.Equals(guid))
+            if (!Guid.Empty.Equals(guid))
             {
                 return "{" + guid.ToString() + "}";
             }
