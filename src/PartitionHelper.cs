@@ -751,34 +751,34 @@ namespace utilities
 
         public static bool TryMountWREPartion(string wreMP)
         {
-            System.Collections.Generic.List<string> SOSBootWimCriticalFiles = new System.Collections.Generic.List<string>
+            System.Collections.Generic.List<string> wreBootKeyFiles = new System.Collections.Generic.List<string>
             {
                 @"recovery\windowsre\boot.sdi"
             };
 
-            return PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, SOSBootWimCriticalFiles);
+            return PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, wreBootKeyFiles);
         }
 
         public static bool TryMountWREPartionWithEitherKeyFile(string wreMP)
         {
-            System.Collections.Generic.List<string> SOSBootWimCriticalFiles = new System.Collections.Generic.List<string>
+            System.Collections.Generic.List<string> wreBootKeyFiles = new System.Collections.Generic.List<string>
             {
                 @"recovery\windowsre\boot.sdi"
             };
 
-            System.Collections.Generic.List<string> SOSBootWimCriticalFilesBackup = new System.Collections.Generic.List<string>
+            System.Collections.Generic.List<string> wreWimKeyFiles = new System.Collections.Generic.List<string>
             {
                 @"recovery\windowsre\winre.wim"
             };
 
-            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, SOSBootWimCriticalFilesBackup))
+            if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, wreWimKeyFiles))
             {
                 LogWrapper.Logger.Info("Mount the WINRE partition according the wim file only");
                 return true;
             }
             else
             {
-                if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, SOSBootWimCriticalFiles))
+                if (PartitionHelper.TryMountPartition(PartitionHelper.CompID.WRE, wreMP, wreBootKeyFiles))
                 {
                     LogWrapper.Logger.Info("Mount the WINRE partition according the boot file only");
                     return true;
