@@ -210,7 +210,6 @@ namespace utilities
         {
             System.Management.ManagementObject obj_partition = null;
 
-            string namespace_storage = mng_storage_namespace;
             string class_vol = "MSFT_Volume";
 
             if (string.IsNullOrEmpty(keyword) || string.IsNullOrWhiteSpace(keyword))
@@ -218,7 +217,7 @@ namespace utilities
                 return obj_partition;
             }
 
-            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(namespace_storage + ":" + class_vol);
+            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_vol);
             foreach (System.Management.ManagementObject obj in _systemClass.GetInstances())
             {
                 if (keyword.Equals(System.Convert.ToString(obj[vol_prop_FileSystemLabel]), System.StringComparison.OrdinalIgnoreCase))
@@ -231,11 +230,10 @@ namespace utilities
 
         public static PartitionPos find_partition_by_letter(string ltr)
         {
-            string namespace_storage = mng_storage_namespace;
-            string class_vol = "MSFT_Partition";
+            string class_partition = "MSFT_Partition";
             PartitionPos pos = new PartitionPos(null);
 
-            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(namespace_storage + ":" + class_vol);
+            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
             foreach (System.Management.ManagementObject obj_ in _systemClass.GetInstances())
             {
                 int mbrtype = System.Convert.ToInt32(obj_["MbrType"]);
@@ -453,10 +451,9 @@ namespace utilities
                 System.Management.ManagementObject obj_partition = null;
                 try
                 {
-                    string namespace_storage = mng_storage_namespace;
                     string class_partition = "MSFT_Partition";
 
-                    System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(namespace_storage + ":" + class_partition);
+                    System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
                     foreach (System.Management.ManagementObject obj in _systemClass.GetInstances())
                     {
                         int mbrtype = System.Convert.ToInt32(obj["MbrType"]);
