@@ -208,24 +208,24 @@ namespace utilities
 
         public static System.Management.ManagementObject find_by_label(string keyword)
         {
-            System.Management.ManagementObject obj_partition = null;
+            System.Management.ManagementObject obj_volume = null;
 
             string class_vol = "MSFT_Volume";
 
             if (string.IsNullOrEmpty(keyword) || string.IsNullOrWhiteSpace(keyword))
             {
-                return obj_partition;
+                return obj_volume;
             }
 
-            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_vol);
-            foreach (System.Management.ManagementObject obj in _systemClass.GetInstances())
+            System.Management.ManagementClass volClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_vol);
+            foreach (System.Management.ManagementObject obj in volClass.GetInstances())
             {
                 if (keyword.Equals(System.Convert.ToString(obj[vol_prop_FileSystemLabel]), System.StringComparison.OrdinalIgnoreCase))
                 {
                     return obj;
                 }
             }
-            return obj_partition;
+            return obj_volume;
         }
 
         public static PartitionPos find_partition_by_letter(string ltr)
@@ -233,8 +233,8 @@ namespace utilities
             string class_partition = "MSFT_Partition";
             PartitionPos pos = new PartitionPos(null);
 
-            System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
-            foreach (System.Management.ManagementObject obj_ in _systemClass.GetInstances())
+            System.Management.ManagementClass partClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
+            foreach (System.Management.ManagementObject obj_ in partClass.GetInstances())
             {
                 int mbrtype = System.Convert.ToInt32(obj_["MbrType"]);
                 if (mbrtype == 0)
@@ -453,8 +453,8 @@ namespace utilities
                 {
                     string class_partition = "MSFT_Partition";
 
-                    System.Management.ManagementClass _systemClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
-                    foreach (System.Management.ManagementObject obj in _systemClass.GetInstances())
+                    System.Management.ManagementClass partClass = new System.Management.ManagementClass(mng_storage_namespace + ":" + class_partition);
+                    foreach (System.Management.ManagementObject obj in partClass.GetInstances())
                     {
                         int mbrtype = System.Convert.ToInt32(obj["MbrType"]);
                         if (mbrtype == 0)
