@@ -339,8 +339,7 @@ namespace utilities
 
         public static string mount(System.Management.ManagementObjectCollection objs, string mountpoint)
         {
-            int obj_count = objs.Count;
-            switch (obj_count)
+            switch (objs.Count)
             {
                 case 0:
                     throw new FailedToMountException("No partition found");
