@@ -485,12 +485,11 @@ namespace utilities
 
                 if (mountpoint == null)
                 {
-                    System.Management.ManagementObject obj = null;
-                    if ((obj = SymlnkBroker.find_comp_by_files(SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.WINPE], SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID)) != null)
+                    if (SymlnkBroker.find_comp_by_files(SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.WINPE], SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID) != null)
                     {
                         return SOSProfile.SOSBASE.WINPE;
                     }
-                    if ((obj = SymlnkBroker.find_comp_by_files(SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.UBUNTU], SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID)) != null)
+                    if (SymlnkBroker.find_comp_by_files(SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.UBUNTU], SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID) != null)
                     {
                         return SOSProfile.SOSBASE.UBUNTU;
                     }
