@@ -61,7 +61,7 @@ namespace utilities
         public static PartitionPos find_dellsupport_bcd()
         {
             PartitionPos ret = null;
-            string ldr_path;
+            string sdi_dev_path;
             int disk_ind=0,part_ind=0;
             bool isMounted = false;
             Logger.Debug("find_dellsupport_bcd enter \nbcd_check_esp_mp:" + _bcd_check_esp_mp + "\nbcd_check_bcd_path:" + _bcd_check_bcd_path);
@@ -109,9 +109,9 @@ namespace utilities
                         }
                         else
                         {
-                            ldr_path = dev_obj.Properties["Path"].Value.ToString();
-                            Logger.Debug("Found the path of SDI device of Excalibur : [" + ldr_path + "]");
-                            if (resolveDiskPartIndex(ldr_path, out disk_ind, out part_ind))
+                            sdi_dev_path = dev_obj.Properties["Path"].Value.ToString();
+                            Logger.Debug("Found the path of SDI device of Excalibur : [" + sdi_dev_path + "]");
+                            if (resolveDiskPartIndex(sdi_dev_path, out disk_ind, out part_ind))
                             {
                                 ret = new PartitionPos();
                                 ret.disk_ind = disk_ind;
