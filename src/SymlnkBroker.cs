@@ -884,10 +884,10 @@ namespace utilities
                     win32_volume["Label"].ToString().ToUpper() == argLabel.ToUpper() && 
                     win32_volume["Caption"] != null)
                 {
-                    string _result = win32_volume["Caption"].ToString();
-                    if (!_result.StartsWith(@"\\?\") && _result.Length <= 3)
+                    string caption = win32_volume["Caption"].ToString();
+                    if (!caption.StartsWith(@"\\?\") && caption.Length <= 3)
                     {
-                        return _result;
+                        return caption;
                     }
                 }
             }
