@@ -369,7 +369,7 @@ namespace utilities
                                         UInt32 GetEncTypeReturnValue = Convert.ToUInt32(tmpEntry.GetPropertyValue("ReturnValue"));
                                         //According to MS, uint 0 - 7 stands for Encryption type
                                         UInt32 tmpEncType = 0;
-                                        if (GetEncTypeReturnValue == (uint)0)
+                                        if (GetEncTypeReturnValue == 0)
                                         {
                                             tmpEncType = Convert.ToUInt32(volEncType);
                                         }
@@ -385,7 +385,7 @@ namespace utilities
                                         UInt32 tmpProtectStatus = 2;
                                         ManagementBaseObject tmpResult = volume.InvokeMethod("GetProtectionStatus", null, null);
                                         UInt32 GetStatusReturnValue = Convert.ToUInt32(tmpResult.GetPropertyValue("ReturnValue"));
-                                        if (GetStatusReturnValue == (uint)0)
+                                        if (GetStatusReturnValue == 0)
                                         {
                                             tmpProtectStatus = Convert.ToUInt32(tmpResult.GetPropertyValue("ProtectionStatus"));
                                         }
@@ -393,25 +393,25 @@ namespace utilities
                                         {
                                             LogWrapper.Logger.Error($"[GetEncryptType]Failed to invoke GetProtectionStatus, error code is {GetStatusReturnValue}!");
                                         }
-                                        switch ((UInt32)tmpEncType)
+                                        switch (tmpEncType)
                                         {
-                                            case (uint)0:
+                                            case 0:
                                                 if (IsDDPEEncryption())
                                                     encType = VolEnecryptionType.ENC_DDPE;
                                                 else
                                                     encType = VolEnecryptionType.ENC_NONE;
                                                 break;
-                                            case (uint)1:
-                                            case (uint)2:
-                                            case (uint)3:
-                                            case (uint)4:
-                                            case (uint)6:
-                                            case (uint)7:
-                                                if (tmpProtectStatus == (UInt32)0)
+                                            case 1:
+                                            case 2:
+                                            case 3:
+                                            case 4:
+                                            case 6:
+                                            case 7:
+                                                if (tmpProtectStatus == 0)
                                                 {
                                                     encType = VolEnecryptionType.ENC_NONE;
                                                 }
-                                                else if(tmpProtectStatus == (UInt32)1)
+                                                else if(tmpProtectStatus == 1)
                                                 {
                                                     encType = VolEnecryptionType.ENC_BITLOCKER;
                                                 }
@@ -421,7 +421,7 @@ namespace utilities
                                                     encType = VolEnecryptionType.ENC_BITLOCKER;
                                                 }
                                                 break;
-                                            case (uint)5:
+                                            case 5:
                                                 encType = VolEnecryptionType.ENC_HW;
                                                 break;
                                             default:
