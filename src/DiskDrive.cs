@@ -23,7 +23,7 @@ namespace utilities
             get { return _physicaldisk; }
         }
 
-        private bool _wmiDataSourceFlag = true;
+        private bool _fromMsftPhysicalDisk = true;
         public DiskDrive(ManagementObject diskdriveObj)
         {
             _diskdriveObj = diskdriveObj;
@@ -50,9 +50,9 @@ namespace utilities
             }
         }
 
-        private void FindPhysicalDisk(string nameSpace,string className,bool isFlag)
+        private void FindPhysicalDisk(string nameSpace,string className,bool fromMsftPhysicalDisk)
         {
-            LogWrapper.Logger.Debug($"FindPhysicalDisk namespace=[{nameSpace}], className=[{className}], isFlag=[{isFlag}]");
+            LogWrapper.Logger.Debug($"FindPhysicalDisk namespace=[{nameSpace}], className=[{className}], isFlag=[{fromMsftPhysicalDisk}]");
             using ManagementClass cls = new ManagementClass(nameSpace + ":" + className);
             cls.Get();
             cls.Scope.Options.EnablePrivileges = true;
@@ -60,18 +60,18 @@ namespace utilities
             using ManagementObjectCollection objCollections = cls.GetInstances();
             if (objCollections != null && objCollections.Count > 0)
             {
-                FindWMI(objCollections, isFlag);
+                FindWMI(objCollections, fromMsftPhysicalDisk);
             }
         }
 
-        private void FindWMI(ManagementObjectCollection objCollections,bool isFlag)
+        private void FindWMI(ManagementObjectCollection objCollections,bool fromMsftPhysicalDisk)
         {
             if (objCollections == null || objCollections.Count <= 0)
                 return;
 
             foreach (ManagementObject partitionObj in objCollections)
             {
-                if (isFlag)//Get Info from MSFT_PhysicalDisk
+                if (fromMsftPhysicalDisk)//Get Info from MSFT_PhysicalDisk
                 {
                     if (IsFindPhysicalDisk(_diskdriveObj, partitionObj,"SerialNumber", "SerialNumber"))
                     {
@@ -96,7 +96,7 @@ namespace utilities
             }
         }
 
-        private bool IsFindPhysicalDisk(ManagementObject source, ManagementObject target, string sourcePropertyName, string targetPropertyName, bool isFlag = true)//match filter condition
+        private bool IsFindPhysicalDisk(ManagementObject source, ManagementObject target, string sourcePropertyName, string targetPropertyName, bool fromMsftPhysicalDisk = true)//match filter condition
         {
             if (source == null || target == null)
                 return false;
@@ -121,7 +121,7 @@ namespace utilities
             }
             finally
             {
-                _wmiDataSourceFlag = isFlag;
+                _fromMsftPhysicalDisk = fromMsftPhysicalDisk;
             }
 
             return isFound;
@@ -144,12 +144,12 @@ namespace utilities
         {
             get {
                 try {
-                    if (_physicaldisk == null&&_wmiDataSourceFlag == false)
+                    if (_physicaldisk == null&&_fromMsftPhysicalDisk == false)
                     {
                         LogWrapper.Logger.Info($"Bustype: _physicaldisk is null!");
                         return Drive_Utilities.BusType.UNKNOWN;
                     }
-                    if (_physicaldisk == null&&_wmiDataSourceFlag)
+                    if (_physicaldisk == null&&_fromMsftPhysicalDisk)
                     {
                         FindPhysicalDisk(Drive_Utilities.CIM_NAMESPACE, Drive_Utilities.WIN32_DISKDRIVE, false);
                         if (_physicaldisk == null)
@@ -158,7 +158,7 @@ namespace utilities
                             return Drive_Utilities.BusType.UNKNOWN;
                         }
                     }
-                    if (_wmiDataSourceFlag) {
+                    if (_fromMsftPhysicalDisk) {
                         _bustype = (Drive_Utilities.BusType)UInt16.Parse(_physicaldisk?["BusType"]?.ToString());
                     }
                     //For some platform, MSFT_PhysicalDisk don't support USB
