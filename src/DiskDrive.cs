@@ -69,26 +69,26 @@ namespace utilities
             if (objCollections == null || objCollections.Count <= 0)
                 return;
 
-            foreach (ManagementObject partitionObj in objCollections)
+            foreach (ManagementObject diskObj in objCollections)
             {
                 if (fromMsftPhysicalDisk)//Get Info from MSFT_PhysicalDisk
                 {
-                    if (IsFindPhysicalDisk(_diskdriveObj, partitionObj,"SerialNumber", "SerialNumber"))
+                    if (IsFindPhysicalDisk(_diskdriveObj, diskObj,"SerialNumber", "SerialNumber"))
                     {
                         break;
                     }
-                    else if (IsFindPhysicalDisk(_diskdriveObj,partitionObj, "Index", "DeviceID"))
+                    else if (IsFindPhysicalDisk(_diskdriveObj,diskObj, "Index", "DeviceID"))
                     {
                         break;
                     }
                 }
                 else//Get Info from Win32_DiskDrive
                 {
-                    if (IsFindPhysicalDisk(_diskdriveObj, partitionObj, "SerialNumber", "SerialNumber", false))
+                    if (IsFindPhysicalDisk(_diskdriveObj, diskObj, "SerialNumber", "SerialNumber", false))
                     {
                         break;
                     }
-                    else if (IsFindPhysicalDisk(_diskdriveObj, partitionObj, "DeviceID", "DeviceID", false) && IsFindPhysicalDisk(_diskdriveObj, partitionObj, "Index", "Index", false))
+                    else if (IsFindPhysicalDisk(_diskdriveObj, diskObj, "DeviceID", "DeviceID", false) && IsFindPhysicalDisk(_diskdriveObj, diskObj, "Index", "Index", false))
                     {
                         break;
                     }
