@@ -40,9 +40,9 @@ namespace utilities
 
             foreach (var d in _diskDevices)
             {
-                string _deviceID = d.Path.ToLower();
+                string devicePath = d.Path.ToLower();
                 var formatPnpDeviceID = _pnpDeviceID.Replace("\\", "#").ToLower();
-                if (_deviceID.Contains(formatPnpDeviceID))
+                if (devicePath.Contains(formatPnpDeviceID))
                 {
                     _device = d;
                     break;
