@@ -35,12 +35,12 @@ namespace utilities
         private ManagementObject _logicalDiskObject;
         public DriveType DriveType {
             get {
-                DriveType _driveType = DriveType.Unknown;
-                if (!Enum.TryParse(_logicalDiskObject["DriveType"]?.ToString(), out _driveType))
+                DriveType driveType = DriveType.Unknown;
+                if (!Enum.TryParse(_logicalDiskObject["DriveType"]?.ToString(), out driveType))
                 {
                     return DriveType.Unknown;//Covert exception
                  }
-                return _driveType;
+                return driveType;
             }
         }
         public Volume(ManagementObject logicalDiskobj) {
