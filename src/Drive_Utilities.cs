@@ -79,7 +79,7 @@ namespace utilities
             {
                 foreach (DiskDrive driver in partition.Drives)
                 {
-                    if ((UInt16)driver.BusType != 0)
+                    if (driver.BusType != Drive_Utilities.BusType.UNKNOWN)
                     {
                         return true;
                     }
