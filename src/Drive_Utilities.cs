@@ -662,7 +662,7 @@ namespace utilities
             for (int i = 0; i < allDrives.Length; i++)
             {
                 string driverName = allDrives[i].Name;
-                if ((allDrives[i].IsReady == true) && (allDrives[i].DriveType == DriveType.Fixed) && (DeviceAPI.GetDriveType(driverName) == 3))
+                if ((allDrives[i].IsReady == true) && (allDrives[i].DriveType == DriveType.Fixed) && (DeviceAPI.GetDriveType(driverName) == (uint)DriveType.Fixed))
                 {
                     if (!ismainUIInPEEnvironment || !(cWindowsHDDRootName == driverName))
                     {
