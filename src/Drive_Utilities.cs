@@ -469,10 +469,10 @@ namespace utilities
                 ManagementObjectCollection objCol = driveInfo.GetInstances();
                 foreach (ManagementObject obj in objCol)
                 {
-                    string VolumeSN = obj?["VolumeSerialNumber"]?.ToString();
+                    string serialNumber = obj?["VolumeSerialNumber"]?.ToString();
                     string Label = obj?["Name"]?.ToString();
 
-                    if (!string.IsNullOrEmpty(Label) && string.Equals(VolumeSN, volumeSN, StringComparison.OrdinalIgnoreCase))
+                    if (!string.IsNullOrEmpty(Label) && string.Equals(serialNumber, volumeSN, StringComparison.OrdinalIgnoreCase))
                     {
                        return Label;
                     }
