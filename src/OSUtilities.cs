@@ -203,13 +203,13 @@ namespace utilities
             LogWrapper.Logger.Info("Enter DeleteElement");
             LogWrapper.Logger.Info(String.Format("Type : {0:X}", Type));
 
-            ManagementBaseObject setNextBootMethodParams = null;
+            ManagementBaseObject inParams = null;
             // Create input parameters for the BcdObject.DeleteElement method
-            setNextBootMethodParams = windowsBootManObj.GetMethodParameters("DeleteElement");
-            setNextBootMethodParams["Type"] = Type;
+            inParams = windowsBootManObj.GetMethodParameters("DeleteElement");
+            inParams["Type"] = Type;
 
             // Execute method BcdObject.DeleteElement
-            ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("DeleteElement", setNextBootMethodParams, null);
+            ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("DeleteElement", inParams, null);
 
             LogWrapper.Logger.Info("Leave DeleteElement");            
             // return ReturnValue of the BcdObject.DeleteElement method
@@ -232,14 +232,14 @@ namespace utilities
             LogWrapper.Logger.Info("Enter SetObjectListElement");
             LogWrapper.Logger.Info(String.Format("Type : {0:X}", Type));
 
-            ManagementBaseObject setNextBootMethodParams = null;
+            ManagementBaseObject inParams = null;
             // Create input parameters for the BcdObject.SetObjectListElement method
-            setNextBootMethodParams = windowsBootManObj.GetMethodParameters("SetObjectListElement");
-            setNextBootMethodParams["Ids"] = Ids;
-            setNextBootMethodParams["Type"] = Type;
+            inParams = windowsBootManObj.GetMethodParameters("SetObjectListElement");
+            inParams["Ids"] = Ids;
+            inParams["Type"] = Type;
 
             // Execute method BcdObject.SetObjectListElement
-            ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("SetObjectListElement", setNextBootMethodParams, null);
+            ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("SetObjectListElement", inParams, null);
 
             LogWrapper.Logger.Info("Leave SetObjectListElement");
             // return ReturnValue of the BcdObject.SetObjectListElement method
@@ -264,13 +264,13 @@ namespace utilities
             Element = null;
             try
             {
-                ManagementBaseObject setNextBootMethodParams = null;
+                ManagementBaseObject inParams = null;
                 // Create input parameters for the BcdObject.GetElement method
-                setNextBootMethodParams = windowsBootManObj.GetMethodParameters("GetElement");
-                setNextBootMethodParams["Type"] = Type;
+                inParams = windowsBootManObj.GetMethodParameters("GetElement");
+                inParams["Type"] = Type;
 
                 // Execute method BcdObject.GetElement
-                ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("GetElement", setNextBootMethodParams, null);
+                ManagementBaseObject outParam = windowsBootManObj.InvokeMethod("GetElement", inParams, null);
                 Element = (ManagementBaseObject)outParam.Properties["Element"].Value;
 
                 // get ReturnValue of the BcdObject.GetElement method
@@ -309,11 +309,11 @@ namespace utilities
                 ManagementObject windowsBootManObj = new ManagementObject(Scope, new ManagementPath("root\\WMI:BcdObject.Id=\"" + winbootmanagerGUID + "\",StoreFilePath=\"\""), null);
 
                 //We then get default boot device configuration from boot manager
-                ManagementBaseObject setNextBootMethodParams = null;
-                setNextBootMethodParams = windowsBootManObj.GetMethodParameters("GetElement");
-                setNextBootMethodParams["Type"] = BcdBootMgrObject_DefaultObject;
-                ManagementBaseObject outParam = (ManagementBaseObject)windowsBootManObj.InvokeMethod("GetElement", setNextBootMethodParams, null).Properties["Element"].Value;
-                string defaultBootDeviceId = (string)outParam.GetPropertyValue("Id");
+                ManagementBaseObject inParams = null;
+                inParams = windowsBootManObj.GetMethodParameters("GetElement");
+                inParams["Type"] = BcdBootMgrObject_DefaultObject;
+                ManagementBaseObject defaultObjectElement = (ManagementBaseObject)windowsBootManObj.InvokeMethod("GetElement", inParams, null).Properties["Element"].Value;
+                string defaultBootDeviceId = (string)defaultObjectElement.GetPropertyValue("Id");
 
                 LogWrapper.Logger.Info("Got default boot device id in BCD : " + defaultBootDeviceId);
 
@@ -716,16 +716,16 @@ namespace utilities
                 ManagementObject windowsBootManObj = new ManagementObject(Scope, new ManagementPath("root\\WMI:BcdObject.Id=\"" + winbootmanagerGUID + "\",StoreFilePath=\"\""), null);
 
                 //We then get default boot device configuration from boot manager
-                ManagementBaseObject setNextBootMethodParams = null;
-                setNextBootMethodParams = windowsBootManObj.GetMethodParameters("GetElement");
-                setNextBootMethodParams["Type"] = BcdBootMgrObject_DefaultObject;
-                ManagementBaseObject outParam = (ManagementBaseObject)windowsBootManObj.InvokeMethod("GetElement", setNextBootMethodParams, null).Properties["Element"].Value;
-                string defaultBootDeviceId = (string)outParam.GetPropertyValue("Id");
+                ManagementBaseObject inParams = null;
+                inParams = windowsBootManObj.GetMethodParameters("GetElement");
+                inParams["Type"] = BcdBootMgrObject_DefaultObject;
+                ManagementBaseObject defaultObjectElement = (ManagementBaseObject)windowsBootManObj.InvokeMethod("GetElement", inParams, null).Properties["Element"].Value;
+                string defaultBootDeviceId = (string)defaultObjectElement.GetPropertyValue("Id");
 
                 //Get the default os device id in BCD
                 ManagementObject defaultBootDev = new ManagementObject(Scope, new ManagementPath("root\\WMI:BcdObject.Id=\"" + defaultBootDeviceId + "\",StoreFilePath=\"\""), null);
-                setNextBootMethodParams["Type"] = BcdOSLoaderDevice_OSDevice;
-                string defaultBootDevOSDevice = (string)((ManagementBaseObject)((ManagementBaseObject)defaultBootDev.InvokeMethod("GetElement", setNextBootMethodParams, null).Properties["Element"].Value).Properties["Device"].Value).Properties["Path"].Value.ToString();
+                inParams["Type"] = BcdOSLoaderDevice_OSDevice;
+                string defaultBootDevOSDevice = (string)((ManagementBaseObject)((ManagementBaseObject)defaultBootDev.InvokeMethod("GetElement", inParams, null).Properties["Element"].Value).Properties["Device"].Value).Properties["Path"].Value.ToString();
                 //get os letter for the default os device id, this is what we expect as main os partition.
                 string[] drives = Directory.GetLogicalDrives();
                 StringBuilder drive = new StringBuilder(250);
