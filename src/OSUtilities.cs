@@ -436,11 +436,11 @@ namespace utilities
                 string SystemRoot = "\\Windows";
 
                 //Setup the ramdisk Option
-                BCDObject obj = wmiBcdStore.CreateObject("{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 0x30000000);
-                if (obj != null)
+                BCDObject ramdiskOptions = wmiBcdStore.CreateObject("{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 0x30000000);
+                if (ramdiskOptions != null)
                 {
-                    obj.SetStringElement(sdiPath, 0x32000004);
-                    obj.SetPartitionDeviceElement(part, 0x31000003, "", 2);
+                    ramdiskOptions.SetStringElement(sdiPath, 0x32000004);
+                    ramdiskOptions.SetPartitionDeviceElement(part, 0x31000003, "", 2);
 
                     //Setup the OS loader
                     BCDObject obj_osloader = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7b}", (uint)BCDObjectType.BCDAPPLICATION_OSLOADER);
@@ -450,8 +450,8 @@ namespace utilities
                         obj_osloader.SetStringElement(loaderPath, 0x12000002);
                         obj_osloader.SetStringElement(loadOptions, 0x12000004);
                         obj_osloader.SetStringElement(locale, 0x12000005);
-                        string[] elMij2_TargetElem = { "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}" };
-                        obj_osloader.SetObjectListElement(elMij2_TargetElem, 0x14000006);
+                        string[] inheritedObjects = { "{6EFB52BF-1766-41DB-A6B3-0EE5EFF72BD7}" };
+                        obj_osloader.SetObjectListElement(inheritedObjects, 0x14000006);
                         obj_osloader.SetFileDeviceElement(0x11000001, wimPath, 4, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 2, "", part);
                         obj_osloader.SetFileDeviceElement(BcdOSLoaderDevice_OSDevice, wimPath, 4, "{492933ee-cd0d-11e1-9b66-d4bed91b7fc5}", 2, "", part);
                         obj_osloader.SetStringElement(SystemRoot, 0x22000002);
@@ -918,8 +918,8 @@ namespace utilities
         public static int ListDomainAdminCount()
         {
             int result = 0;
-            string path = Environment.MachineName;
-            using (DirectoryEntry localComputer = new DirectoryEntry("WinNT://" + path))
+            string machineName = Environment.MachineName;
+            using (DirectoryEntry localComputer = new DirectoryEntry("WinNT://" + machineName))
             {
                 using (DirectoryEntry admGroup = localComputer.Children.Find("Administrators", "Group"))
                 {
@@ -937,7 +937,7 @@ namespace utilities
                         }
 
                         // append a leading '/' and tailing '/' for compare
-                        string devicePath = "/" + path + "/";
+                        string devicePath = "/" + machineName + "/";
                         string memberPath = member.Path;
                         if (memberPath == null || memberPath.Contains(devicePath))
                         {
@@ -1058,12 +1058,12 @@ namespace utilities
             List<EFIBootEntry> bootentries = null;
             try
             {
-                Int32 BootEntries = (Int32)OSUtilities.ReadUEFIVariable("BootOrder", ref BootOrderVarBuffer);
+                Int32 bootOrderLength = (Int32)OSUtilities.ReadUEFIVariable("BootOrder", ref BootOrderVarBuffer);
                 bootentries =
                 (from OptionId in (
                       from x in
                                    (
-                                       from x in Enumerable.Range(0, BootEntries / sizeof(UInt16))
+                                       from x in Enumerable.Range(0, bootOrderLength / sizeof(UInt16))
                                        select BitConverter.ToUInt16(BootOrderVarBuffer, x * sizeof(UInt16))
                                    )
                       select x).ToArray()
@@ -1088,11 +1088,11 @@ namespace utilities
         {
             String bootEntryDescription = string.Empty;
             Byte[] BootOptionVarBuffer = null;
-            Int32 n = (Int32)OSUtilities.ReadUEFIVariable(String.Format("Boot{0:X4}", optionId), ref BootOptionVarBuffer);
+            Int32 bootOptionLength = (Int32)OSUtilities.ReadUEFIVariable(String.Format("Boot{0:X4}", optionId), ref BootOptionVarBuffer);
 
             if (BootOptionVarBuffer != null && BootOptionVarBuffer.Length >= 6)
             {
-                bootEntryDescription = new String(Encoding.Unicode.GetString(BootOptionVarBuffer, 6, n).TakeWhile(x => x != '\0').ToArray());
+                bootEntryDescription = new String(Encoding.Unicode.GetString(BootOptionVarBuffer, 6, bootOptionLength).TakeWhile(x => x != '\0').ToArray());
             }
 
             return bootEntryDescription;
