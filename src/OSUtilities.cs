@@ -476,8 +476,7 @@ namespace utilities
         {
             ProcessHelper.AdjustProcessTokenPrivileges(NativeWrapper.WinAPI.GetCurrentProcess(), "SeSystemEnvironmentPrivilege");
             
-            byte[] data = buffer;
-            bool bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(name, "{8BE4DF61-93CA-11D2-AA0D-00E098032B8C}", data, (uint)data.Length);
+            bool bSucceeded = NativeWrapper.WinAPI.SetFirmwareEnvironmentVariable(name, "{8BE4DF61-93CA-11D2-AA0D-00E098032B8C}", buffer, (uint)buffer.Length);
             if (bSucceeded)
             {
                 LogWrapper.Logger.Info(String.Format("{0} has been set as {1}", name, buffer.ToString()));
@@ -725,7 +724,7 @@ namespace utilities
                 //Get the default os device id in BCD
                 ManagementObject defaultBootDev = new ManagementObject(Scope, new ManagementPath("root\\WMI:BcdObject.Id=\"" + defaultBootDeviceId + "\",StoreFilePath=\"\""), null);
                 inParams["Type"] = BcdOSLoaderDevice_OSDevice;
-                string defaultBootDevOSDevice = (string)((ManagementBaseObject)((ManagementBaseObject)defaultBootDev.InvokeMethod("GetElement", inParams, null).Properties["Element"].Value).Properties["Device"].Value).Properties["Path"].Value.ToString();
+                string defaultBootDevOSDevice = ((ManagementBaseObject)((ManagementBaseObject)defaultBootDev.InvokeMethod("GetElement", inParams, null).Properties["Element"].Value).Properties["Device"].Value).Properties["Path"].Value.ToString();
                 //get os letter for the default os device id, this is what we expect as main os partition.
                 string[] drives = Directory.GetLogicalDrives();
                 StringBuilder drive = new StringBuilder(250);
