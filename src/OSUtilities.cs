@@ -440,7 +440,7 @@ namespace utilities
                 if (ramdiskOptions != null)
                 {
                     ramdiskOptions.SetStringElement(sdiPath, 0x32000004);
-                    ramdiskOptions.SetPartitionDeviceElement(part, 0x31000003, "", 2);
+                    ramdiskOptions.SetPartitionDeviceElement(part, (uint)WmiBcdstore.BuiltinElementType.BcdDeviceInteger_SdiDevice, "", 2);
 
                     //Setup the OS loader
                     BCDObject obj_osloader = wmiBcdStore.CreateObject("{09c405cc-9ec4-11e5-9b46-5ce0c5654d7b}", (uint)BCDObjectType.BCDAPPLICATION_OSLOADER);
