@@ -218,7 +218,7 @@ namespace utilities
                     while ((byte1 | byte2) != 0)
                     {
                         offSet = offSet + 1;
-                        if ((long)(offSet.ToInt64() + 1) > lastOffSet.ToInt64())
+                        if (offSet.ToInt64() + 1 > lastOffSet.ToInt64())
                         {
                             LogWrapper.Logger.Fatal("isExcaliburCapableBIOS tried to access illegal address when skip double 0 in loop! "
                                 + "string_offset:" + (offSet.ToInt64() - Ptr.ToInt64())
