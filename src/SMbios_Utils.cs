@@ -31,8 +31,8 @@ namespace utilities
         // "1[5B1]@@@"
         public static string getPlatformID()
         {
-            WinAPI.RawSMBIOSData rawingInfo = new WinAPI.RawSMBIOSData();
-            WinAPI.SMBIOSHEADER sMBIOSHEADER = new WinAPI.SMBIOSHEADER();
+            WinAPI.RawSMBIOSData rawSmbiosData = new WinAPI.RawSMBIOSData();
+            WinAPI.SMBIOSHEADER smbiosHeader = new WinAPI.SMBIOSHEADER();
             WinAPI.OEMString oemString = new WinAPI.OEMString();
             WinAPI.Provider provider = WinAPI.Provider.RSMB;
             int sz;
@@ -65,13 +65,13 @@ namespace utilities
                 return string.Empty;
             }
 
-            rawingInfo = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
+            rawSmbiosData = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
             IntPtr startOffSet = new IntPtr(Ptr.ToInt64() + 0x8);
-            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawingInfo.Length);
+            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawSmbiosData.Length);
             while (isValidDataSpace(startOffSet, typeof(WinAPI.SMBIOSHEADER), lastOffSet) == true)
             {
-                sMBIOSHEADER = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
-                if (sMBIOSHEADER.Type == SMBIOS_O_STR)  // SMBIOS_O_STR
+                smbiosHeader = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
+                if (smbiosHeader.Type == SMBIOS_O_STR)  // SMBIOS_O_STR
                 {
 
                     oemString = (WinAPI.OEMString)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.OEMString));
@@ -93,7 +93,7 @@ namespace utilities
                         }
                     }
                 }
-                IntPtr offSet = startOffSet + (int)sMBIOSHEADER.Length;
+                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
 
                 while ((Marshal.ReadByte(offSet) | Marshal.ReadByte(offSet + 1)) != 0)
                 {
@@ -114,8 +114,8 @@ namespace utilities
         /// </summary>
         public static bool isExcaliburCapableBIOS(WinAPI.Provider provider, int table)
         {
-            WinAPI.RawSMBIOSData rawingInfo = new WinAPI.RawSMBIOSData();
-            WinAPI.SMBIOSHEADER sMBIOSHEADER = new WinAPI.SMBIOSHEADER();
+            WinAPI.RawSMBIOSData rawSmbiosData = new WinAPI.RawSMBIOSData();
+            WinAPI.SMBIOSHEADER smbiosHeader = new WinAPI.SMBIOSHEADER();
             WinAPI.TokenEntry tokenEntry = new WinAPI.TokenEntry();
             int sz;
             try
@@ -147,23 +147,23 @@ namespace utilities
                 return false;
             }
 
-            rawingInfo = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
+            rawSmbiosData = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
             IntPtr startOffSet = new IntPtr(Ptr.ToInt64() + Marshal.SizeOf(typeof(WinAPI.RawSMBIOSData)));
-            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawingInfo.Length);
+            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawSmbiosData.Length);
             while (isValidDataSpace(startOffSet, typeof(WinAPI.SMBIOSHEADER), lastOffSet) == true)
             {
 
-                sMBIOSHEADER = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
+                smbiosHeader = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
 
                 // find matched SMBios type 218
-                if (sMBIOSHEADER.Type == SMBIOS_TORRITIX_TYPE)
+                if (smbiosHeader.Type == SMBIOS_TORRITIX_TYPE)
                 {
                     if (!isValidDataSpace(startOffSet, typeof(WinAPI.TORRITIXCallingInterface), lastOffSet))
                     {
                         LogWrapper.Logger.Error("isExcaliburCapableBIOS tried to access illegal address TORRITIXCallingInterface! "
                             + "offset:" + (startOffSet.ToInt64() - Ptr.ToInt64())
                             + ", lastoffset:" + (lastOffSet.ToInt64() - Ptr.ToInt64())
-                            + ", SMbiosHeader.Type:" + sMBIOSHEADER.Type
+                            + ", SMbiosHeader.Type:" + smbiosHeader.Type
                             + ", WholeStarter:" + Ptr.ToInt64());
                         break;
                     }
@@ -203,7 +203,7 @@ namespace utilities
                     } // end of parsing tokens
 
                 }
-                IntPtr offSet = startOffSet + (int)sMBIOSHEADER.Length;
+                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
 
 
                     byte byte1 = Marshal.ReadByte(offSet);
@@ -247,9 +247,9 @@ namespace utilities
         /// </summary>
         public static void GetManufacturingDate(out string manufacture_date, out string first_poweron_date)
         {
-            WinAPI.RawSMBIOSData rawingInfo = new WinAPI.RawSMBIOSData();
+            WinAPI.RawSMBIOSData rawSmbiosData = new WinAPI.RawSMBIOSData();
 
-            WinAPI.SMBIOSHEADER sMBIOSHEADER = new WinAPI.SMBIOSHEADER();
+            WinAPI.SMBIOSHEADER smbiosHeader = new WinAPI.SMBIOSHEADER();
 
             WinAPI.Provider provider = WinAPI.Provider.RSMB;
 
@@ -270,14 +270,14 @@ namespace utilities
                 return;
             }
 
-            rawingInfo = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
+            rawSmbiosData = (WinAPI.RawSMBIOSData)Marshal.PtrToStructure(Ptr, typeof(WinAPI.RawSMBIOSData));
             IntPtr startOffSet = new IntPtr(Ptr.ToInt64() + 0x8);
-            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawingInfo.Length);
+            IntPtr lastOffSet = new IntPtr(startOffSet.ToInt64() + rawSmbiosData.Length);
             while (startOffSet.ToInt64() < lastOffSet.ToInt64())
             {
                 byte[] buf = new byte[1];
-                sMBIOSHEADER = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
-                if (sMBIOSHEADER.Type == MANUFACTURING_TYPE)
+                smbiosHeader = (WinAPI.SMBIOSHEADER)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.SMBIOSHEADER));
+                if (smbiosHeader.Type == MANUFACTURING_TYPE)
                 {
                     // point to first string 
                     startOffSet = startOffSet + 16;
@@ -305,7 +305,7 @@ namespace utilities
                     startOffSet = startOffSet + 1;
                     break;
                 }
-                IntPtr offSet = startOffSet + (int)sMBIOSHEADER.Length;
+                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
 
                 while ((Marshal.ReadByte(offSet) | Marshal.ReadByte(offSet + 1)) != 0)
                 {
