@@ -75,7 +75,7 @@ namespace utilities
                 {
 
                     oemString = (WinAPI.OEMString)Marshal.PtrToStructure(startOffSet, typeof(WinAPI.OEMString));
-                    IntPtr oemStringPtr = startOffSet + (int)oemString.Length;
+                    IntPtr oemStringPtr = startOffSet + oemString.Length;
                     string stringData = string.Empty;
                     for (int i = 1; i <= oemString.Count; i++)
                     {
@@ -93,7 +93,7 @@ namespace utilities
                         }
                     }
                 }
-                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
+                IntPtr offSet = startOffSet + smbiosHeader.Length;
 
                 while ((Marshal.ReadByte(offSet) | Marshal.ReadByte(offSet + 1)) != 0)
                 {
@@ -203,7 +203,7 @@ namespace utilities
                     } // end of parsing tokens
 
                 }
-                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
+                IntPtr offSet = startOffSet + smbiosHeader.Length;
 
 
                     byte byte1 = Marshal.ReadByte(offSet);
@@ -305,7 +305,7 @@ namespace utilities
                     startOffSet = startOffSet + 1;
                     break;
                 }
-                IntPtr offSet = startOffSet + (int)smbiosHeader.Length;
+                IntPtr offSet = startOffSet + smbiosHeader.Length;
 
                 while ((Marshal.ReadByte(offSet) | Marshal.ReadByte(offSet + 1)) != 0)
                 {
