@@ -84,8 +84,7 @@ namespace utilities
                     string Service = null; if (o != null) Service = o.ToString();
                     o = mo.GetPropertyValue("SystemName");
                     string SystemName = null; if (o != null) SystemName = o.ToString();
-                    DevInfo item1 = new DevInfo(Description, DeviceID, HardwareID, "", Manufacturer, Name, Service, Status, SystemName);
-                    DevInfoList.Add(item1);
+                    DevInfoList.Add(new DevInfo(Description, DeviceID, HardwareID, "", Manufacturer, Name, Service, Status, SystemName));
                 }
             }
             return DevInfoList;
@@ -196,8 +195,7 @@ namespace utilities
             Screen[] screens = Screen.AllScreens;
             foreach (Screen item in screens)
             {
-                Rectangle t = item.Bounds;
-                res.Add(t);
+                res.Add(item.Bounds);
             }
             return res;
         }
