@@ -60,7 +60,7 @@ namespace utilities
 
 		public byte[] GetBytes()
 		{
-			Byte[] buf = new Byte[(int)Len];
+			Byte[] buf = new Byte[Len];
 			Byte[] tmpBuf = null;		
 
 			Byte b = 0x7f;
@@ -167,7 +167,7 @@ namespace utilities
 
 		public byte[] GetBytes()
 		{
-			Byte[] buf = new Byte[(int)Len];
+			Byte[] buf = new Byte[Len];
 			Byte[] tmpBuf = null;		
 
 			Byte b = 0x7f;
