@@ -18,22 +18,22 @@ namespace utilities
         {
             EFIBootEntry entry = new EFIBootEntry();
  
-            using (BinaryReader rdnum = new BinaryReader(new MemoryStream(buffer, 0, lenght)))
+            using (BinaryReader reader = new BinaryReader(new MemoryStream(buffer, 0, lenght)))
             {
                 int i = 4;
                 if (lenght < i) return null;
-                entry.Attributes = rdnum.ReadUInt32();
+                entry.Attributes = reader.ReadUInt32();
  
                 i += 2;
                 if (lenght < i) return null;
-                entry.FilePathListLength = rdnum.ReadUInt16();
+                entry.FilePathListLength = reader.ReadUInt16();
 
                 StringBuilder str = new StringBuilder();
                 while (true)
                 {
                     i += 2;
                     if (lenght < i) break;
-                    ushort wChar = rdnum.ReadUInt16();
+                    ushort wChar = reader.ReadUInt16();
                     if (wChar == 0x00) break;
                     str.Append(Convert.ToChar(wChar));
                 }
