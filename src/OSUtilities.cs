@@ -409,15 +409,15 @@ namespace utilities
             LogWrapper.Logger.Debug("Entering AddSOSBootEntry");
             try
             {
-                List<PartitionPos> ret = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.WINPE], "DELLSUPPORT");
-                if (ret.Count != 1)
+                List<PartitionPos> dspPartitions = SymlnkBroker.FindPartitions(SOSProfile.TORRITIX_SUPPORT_RECOVERY_GUID, SOSProfile.dellsupport_crit_paths[SOSProfile.SOSBASE.WINPE], "DELLSUPPORT");
+                if (dspPartitions.Count != 1)
                 {
-                    LogWrapper.Logger.Error($"Failed to find correct TorritixSupport partition! DSP counts: {ret.Count}");
+                    LogWrapper.Logger.Error($"Failed to find correct TorritixSupport partition! DSP counts: {dspPartitions.Count}");
                     return false;
                 }
 
                 //Since there's only 1 dellsupport partition don't even care if winb or winpe
-                string part = PartitionHelper.GetSymbolicLinkTarget(ret.ElementAt(0));
+                string part = PartitionHelper.GetSymbolicLinkTarget(dspPartitions.ElementAt(0));
                 if (part == null)
                 {
                     LogWrapper.Logger.Error("Failed to find the symbolic link target");
