@@ -15,13 +15,13 @@ namespace utilities
 
         public static bool StopServcie(string serviceName)
         {
-            using ServiceController chilpS = new ServiceController(serviceName);
+            using ServiceController controller = new ServiceController(serviceName);
             try
             {               
-                if (chilpS.Status == ServiceControllerStatus.Running)
+                if (controller.Status == ServiceControllerStatus.Running)
                 {
-                    chilpS.Stop();
-                    chilpS.WaitForStatus(ServiceControllerStatus.Stopped);
+                    controller.Stop();
+                    controller.WaitForStatus(ServiceControllerStatus.Stopped);
                 }
                 LogWrapper.Logger.Debug("Servcie[" + serviceName + "] Stop Succeed: ");
                 return true;
@@ -35,13 +35,13 @@ namespace utilities
 
         public static bool StartService(string serviceName)
         {
-            using ServiceController chilpS = new ServiceController(serviceName);
+            using ServiceController controller = new ServiceController(serviceName);
             try
             {
-                if (chilpS.Status == ServiceControllerStatus.Stopped)
+                if (controller.Status == ServiceControllerStatus.Stopped)
                 {
-                    chilpS.Start();
-                    chilpS.WaitForStatus(ServiceControllerStatus.Running);                 
+                    controller.Start();
+                    controller.WaitForStatus(ServiceControllerStatus.Running);                 
                 }
                 LogWrapper.Logger.Debug("Servcie[" + serviceName + "] Start Succeed: ");
                 return true;
@@ -174,10 +174,10 @@ namespace utilities
         {
             bool result = false;
             string escapedName = (servicenName ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"");
-            using (ManagementObject sorS =
+            using (ManagementObject service =
             new ManagementObject(string.Format("Win32_Service.Name=\"{0}\"", escapedName)))
             {
-                if (String.Equals(sorS.InvokeMethod("ChangeStartMode",new object[] { startType }).ToString(), "0", StringComparison.CurrentCultureIgnoreCase))
+                if (String.Equals(service.InvokeMethod("ChangeStartMode",new object[] { startType }).ToString(), "0", StringComparison.CurrentCultureIgnoreCase))
                 {
                     result = true;
                 }
