@@ -82,10 +82,10 @@ namespace utilities
         {
             int Times = 0;
             bool returnBool = false;
-            RegistryKey Services_regKey = null;
+            RegistryKey Agent_regKey = null;
             try
             {
-                Services_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);
+                Agent_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);
             }
             catch (Exception)
             {
@@ -93,9 +93,9 @@ namespace utilities
                 return returnBool;
             }
 
-            if (Services_regKey != null)
+            if (Agent_regKey != null)
             {
-                string[] sName = Services_regKey.GetValueNames();
+                string[] sName = Agent_regKey.GetValueNames();
                 bool bName = false;
                 for (int nn = 0; nn < sName.Length; nn++)
                 {
@@ -107,7 +107,7 @@ namespace utilities
                 }
                 if (bName)
                 {
-                    if (Int32.TryParse(Services_regKey.GetValue(RegistryContents.EnableSosCount).ToString(), out Times))
+                    if (Int32.TryParse(Agent_regKey.GetValue(RegistryContents.EnableSosCount).ToString(), out Times))
                     {
                         if (Times >= RegistryContents.SosMaxCount)
                         {
@@ -125,7 +125,7 @@ namespace utilities
                 {
                     LogWrapper.Logger.Info("Sosenable  no name and value");
                 }
-                Services_regKey.Close();
+                Agent_regKey.Close();
             }
             else
             {
@@ -204,16 +204,16 @@ namespace utilities
         {
             CountSosDisableTimes(0);
             int Times = 0;            
-            RegistryKey Services_regKey = null;
+            RegistryKey Agent_regKey = null;
             try
             {
-                Services_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);
-                if (Services_regKey == null)
+                Agent_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);
+                if (Agent_regKey == null)
                 {
                     // first time creat this registry, must be has at least 0
-                    Services_regKey = Registry.LocalMachine.CreateSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry);                    
+                    Agent_regKey = Registry.LocalMachine.CreateSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry);                    
                 }
-                Services_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
+                Agent_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
             }
             catch (Exception)
             {
@@ -222,7 +222,7 @@ namespace utilities
             }
             finally
             {
-                Services_regKey?.Close();
+                Agent_regKey?.Close();
             }
             LogWrapper.Logger.Info("Sosenablecount registrykey reset");
         }
@@ -279,17 +279,17 @@ namespace utilities
         private static bool CountSosEnableTimes()
 {
            int Times = 0;
-RegistryKey Services_regKey = null;
-try            {                Services_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);            }
+RegistryKey Agent_regKey = null;
+try            {                Agent_regKey = Registry.LocalMachine.OpenSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry, true);            }
             catch (Exception)            {                LogWrapper.Logger.Info("Sosenable registrykey open error");            }
 
-            if (Services_regKey == null)
+            if (Agent_regKey == null)
             {
 
-                try                {                    Services_regKey = Registry.LocalMachine.CreateSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry);                }                catch (Exception)                {                    LogWrapper.Logger.Info("Sosenable registrykey create error");                    return false;                }
+                try                {                    Agent_regKey = Registry.LocalMachine.CreateSubKey(RegistryContents.Agent_HKLM_Regsitry_Entry);                }                catch (Exception)                {                    LogWrapper.Logger.Info("Sosenable registrykey create error");                    return false;                }
             }
 
-                string[] sName = Services_regKey.GetValueNames();
+                string[] sName = Agent_regKey.GetValueNames();
                 bool bName = false;
                 for (int nn = 0; nn < sName.Length; nn++)
                 {
@@ -299,10 +299,10 @@ try            {                Services_regKey = Registry.LocalMachine.OpenSubK
                         break;
                     }
                 }
-                if (bName)                {                    if (Int32.TryParse(Services_regKey.GetValue(RegistryContents.EnableSosCount).ToString(), out Times))                    {                        Times += 1;                        LogWrapper.Logger.Info("Sosenable set count:" + Times);                    }                    else                    {                        Times = 1;                        LogWrapper.Logger.Info("Sosenable count error reset 1");                    }                }                else                {                    Times = 1;                    LogWrapper.Logger.Info("Change SOS no key reset to 1");                }
-            using (Services_regKey)
+                if (bName)                {                    if (Int32.TryParse(Agent_regKey.GetValue(RegistryContents.EnableSosCount).ToString(), out Times))                    {                        Times += 1;                        LogWrapper.Logger.Info("Sosenable set count:" + Times);                    }                    else                    {                        Times = 1;                        LogWrapper.Logger.Info("Sosenable count error reset 1");                    }                }                else                {                    Times = 1;                    LogWrapper.Logger.Info("Change SOS no key reset to 1");                }
+            using (Agent_regKey)
             {
-                Services_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
+                Agent_regKey.SetValue(RegistryContents.EnableSosCount, Times.ToString());
             }
 return true;
 }
