@@ -371,7 +371,7 @@ namespace utilities
 
             int errCode = -123000;
 
-            IntPtr wtsSessionType = IntPtr.Zero;
+            IntPtr userNameBuffer = IntPtr.Zero;
             uint bytesCount = 0;
 
             try
@@ -391,7 +391,7 @@ namespace utilities
 
                 #region get SessionType
 
-                if (!WinAPI.WTSQuerySessionInformation(IntPtr.Zero, (int)activeSessionId, WinAPI.WTS_INFO_CLASS.WTSUserName, ref wtsSessionType, ref bytesCount))
+                if (!WinAPI.WTSQuerySessionInformation(IntPtr.Zero, (int)activeSessionId, WinAPI.WTS_INFO_CLASS.WTSUserName, ref userNameBuffer, ref bytesCount))
                 {
                     LogWrapper.Logger.Debug("CreateUIProcessFromLocalSystem() #2-1");
                     if (Marshal.GetLastWin32Error() != 1702)
@@ -421,10 +421,10 @@ namespace utilities
                     }
                 }
 
-                activeConsoleUsername = Marshal.PtrToStringAnsi(wtsSessionType);
+                activeConsoleUsername = Marshal.PtrToStringAnsi(userNameBuffer);
 
                 //Free memory
-                WinAPI.WTSFreeMemory(wtsSessionType);
+                WinAPI.WTSFreeMemory(userNameBuffer);
 
                 #endregion
 
