@@ -369,7 +369,7 @@ namespace utilities
 
             string activeConsoleUsername = "";
 
-            int errCode = -123000;
+            int errCode = DorviNor.ProcessExitCode.NOT_CALLED;
 
             IntPtr userNameBuffer = IntPtr.Zero;
             uint bytesCount = 0;
