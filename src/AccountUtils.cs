@@ -94,10 +94,9 @@ namespace utilities
                         using DirectoryEntry directoryEntry2 = new DirectoryEntry(item);
                         if ("User" == directoryEntry2.SchemaClassName)
                         {
-                            int num = (int)directoryEntry2.Properties["UserFlags"][0];
-                            int num2 = 2;
-                            bool flag = (num & num2) == 0;
-                            if (directoryEntry2.Name != null & flag)
+                            int userFlags = (int)directoryEntry2.Properties["UserFlags"][0];
+                            bool enabled = (userFlags & USERFLAGS_DISABLED) == 0;
+                            if (directoryEntry2.Name != null & enabled)
                             {
                                 LocalAdmAccountnames.Add(directoryEntry2.Name);
                                 LogWrapper.Logger.Info($"Local admin name: {directoryEntry2.Name}");
@@ -557,10 +556,10 @@ namespace utilities
                     directoryEntry = new DirectoryEntry(item, null, null, AuthenticationTypes.Secure);
                     SecurityIdentifier securityIdentifier = new SecurityIdentifier((byte[])directoryEntry.Properties["objectSid"][0], 0);
                     userSID = securityIdentifier.Value;
-                    int num = (int)directoryEntry.Properties["UserFlags"][0];
-                    enabled = (num & 2) == 0;
+                    int userFlags = (int)directoryEntry.Properties["UserFlags"][0];
+                    enabled = (userFlags & USERFLAGS_DISABLED) == 0;
                     string value = Utils.ObfuscateMsg.ObfuscateUsername(userName);
-                    LogWrapper.Logger.Debug(domainName + "/" + value + " SID:" + userSID + ", UserFlags:" + num.ToString("X") + ", enabled:" + enabled);
+                    LogWrapper.Logger.Debug(domainName + "/" + value + " SID:" + userSID + ", UserFlags:" + userFlags.ToString("X") + ", enabled:" + enabled);
                     result = true;
                     break;
                 }
