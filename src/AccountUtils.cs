@@ -115,26 +115,26 @@ namespace utilities
 
         public static void GetCountsOfAdminAccounts(out int localAccountCount, out int msAccountCount)
         {
-            bool flag = false;
-            bool flag2 = false;
+            bool gotMsaNames = false;
+            bool gotLocalAdminNames = false;
             localAccountCount = (msAccountCount = 0);
             List<string> MSAAccountnames = new List<string>();
             List<string> LocalAdmAccountnames;
             try
             {
-                flag = GetAllMSAAccountNames(out MSAAccountnames);
-                if (!flag)
+                gotMsaNames = GetAllMSAAccountNames(out MSAAccountnames);
+                if (!gotMsaNames)
                 {
                     LogWrapper.Logger.Error("GetCountsOfAdminAccounts()Failed to get count of MS admin accounts.");
                 }
             }
             catch (Exception ex)
             {
-                flag = false;
+                gotMsaNames = false;
                 LogWrapper.Logger.Error("GetCountsOfAdminAccounts()Failed to get count of MS admin accounts with error '" + ex.Message + "'.");
             }
-            flag2 = GetAllLocalAdminAccountNames(out LocalAdmAccountnames);
-            if (flag & flag2)
+            gotLocalAdminNames = GetAllLocalAdminAccountNames(out LocalAdmAccountnames);
+            if (gotMsaNames & gotLocalAdminNames)
             {
                 msAccountCount = 0;
                 using (List<string>.Enumerator enumerator = MSAAccountnames.GetEnumerator())
@@ -150,13 +150,13 @@ namespace utilities
                 }
                 localAccountCount = LocalAdmAccountnames.Count - msAccountCount;
             }
-            if (!flag)
+            if (!gotMsaNames)
             {
                 msAccountCount = -1;
             }
-            if (flag2)
+            if (gotLocalAdminNames)
             {
-                localAccountCount = LocalAdmAccountnames.Count - (flag ? msAccountCount : 0);
+                localAccountCount = LocalAdmAccountnames.Count - (gotMsaNames ? msAccountCount : 0);
             }
             else
             {
