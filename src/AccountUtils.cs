@@ -167,7 +167,7 @@ namespace utilities
 
         public static int GetDomainAdminCount()
         {
-            int num = 0;
+            int domainAccountCount = 0;
             string machineName = Environment.MachineName;
             string admGroupName = GetAdmGroupName();
             if (string.IsNullOrEmpty(admGroupName))
@@ -190,14 +190,14 @@ namespace utilities
                     schemaClassName = directoryEntry3.SchemaClassName;
                     if (schemaClassName != null && schemaClassName.Equals("User", StringComparison.CurrentCultureIgnoreCase))
                     {
-                        string value = ("/" + machineName + "/").ToLowerInvariant();
-                        string text = directoryEntry3.Path.ToLowerInvariant();
-                        if (!string.IsNullOrWhiteSpace(text) && !text.Contains(value))
+                        string localMachinePart = ("/" + machineName + "/").ToLowerInvariant();
+                        string memberPath = directoryEntry3.Path.ToLowerInvariant();
+                        if (!string.IsNullOrWhiteSpace(memberPath) && !memberPath.Contains(localMachinePart))
                         {
-                            string value2 = new SecurityIdentifier((byte[])directoryEntry3.Properties["objectsid"][0], 0).Value;
-                            if (!string.IsNullOrWhiteSpace(value2) && value2.StartsWith("S-1-5-21") && !value2.EndsWith("-512"))
+                            string sid = new SecurityIdentifier((byte[])directoryEntry3.Properties["objectsid"][0], 0).Value;
+                            if (!string.IsNullOrWhiteSpace(sid) && sid.StartsWith("S-1-5-21") && !sid.EndsWith("-512"))
                             {
-                                num++;
+                                domainAccountCount++;
                             }
                         }
                     }
@@ -206,7 +206,7 @@ namespace utilities
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("Failed to get the number of domain accounts in group " + admGroupName + " on machine " + machineName + " due to error " + ex.Message + ".");
-                num = -1;
+                domainAccountCount = -1;
             }
             finally
             {
@@ -214,8 +214,8 @@ namespace utilities
                 directoryEntry2?.Close();
                 directoryEntry?.Close();
             }
-            LogWrapper.Logger.Info($"There are {num} domain accounts who are local administrators.");
-            return num;
+            LogWrapper.Logger.Info($"There are {domainAccountCount} domain accounts who are local administrators.");
+            return domainAccountCount;
         }
 
         public static int GetTotalLocalUsersCount()
