@@ -255,7 +255,7 @@ namespace utilities
 
         public static int GetTotalUsersCount()
         {
-            int num = -1;
+            int totalCount = -1;
             try
             {
                 int totalLocalUsersCount = GetTotalLocalUsersCount();
@@ -264,14 +264,14 @@ namespace utilities
                     LogWrapper.Logger.Error("Failed to get count of all the local users on current machine.");
                     return -1;
                 }
-                num = totalLocalUsersCount;
+                totalCount = totalLocalUsersCount;
                 int totalMSAUsersCount = GetTotalMSAUsersCount();
                 if (-1 == totalMSAUsersCount)
                 {
                     LogWrapper.Logger.Error("Failed to get count of all the MSA users on current machine.");
                     return -1;
                 }
-                num += totalMSAUsersCount;
+                totalCount += totalMSAUsersCount;
                 if (NetAPIInterop.IsInDomain())
                 {
                     int domainAdminCount = GetDomainAdminCount();
@@ -280,15 +280,15 @@ namespace utilities
                         LogWrapper.Logger.Error("Failed to get count of the domain users on current machine.");
                         return -1;
                     }
-                    num += domainAdminCount;
+                    totalCount += domainAdminCount;
                 }
             }
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("GetTotalUsersCount(): Failed to get the numbers of all the local, MSA and domain users with " + ex.Message + ".");
-                num = -1;
+                totalCount = -1;
             }
-            return num;
+            return totalCount;
         }
 
         private static string GetAdmGroupName()
