@@ -467,9 +467,9 @@ namespace utilities
                         LogWrapper.Logger.Fatal("GetActiveAccount MSAEmal is empty with legal domain lead!");
                     }
                 }
-                string value2 = Utils.ObfuscateMsg.ObfuscateUsername(localUserName);
-                string text = Utils.ObfuscateMsg.ObfuscateEmail(MSAEmal);
-                LogWrapper.Logger.Info("GetActiveAccount user:" + localDomain + "\\" + value2 + ", SID:" + SID + ", MSAEmal:" + text + ", MSAID:" + cauMSAID + ", sessionID:" + curSessionID);
+                string obfuscatedUserName = Utils.ObfuscateMsg.ObfuscateUsername(localUserName);
+                string obfuscatedEmail = Utils.ObfuscateMsg.ObfuscateEmail(MSAEmal);
+                LogWrapper.Logger.Info("GetActiveAccount user:" + localDomain + "\\" + obfuscatedUserName + ", SID:" + SID + ", MSAEmal:" + obfuscatedEmail + ", MSAID:" + cauMSAID + ", sessionID:" + curSessionID);
                 return true;
             }
             catch (Exception ex)
@@ -581,7 +581,7 @@ namespace utilities
 
         private static string getMSAIDFromEmail(string MSAEmail)
         {
-            string text = null;
+            string msaId = null;
             LogWrapper.Logger.FatalIf(!string.IsNullOrWhiteSpace(MSAEmail), "getMSAIDFromEmail email can't be empty!");
             RegistryKey registryKey = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
             RegistryKey registryKey2 = null;
@@ -591,7 +591,7 @@ namespace utilities
                 registryKey2 = registryKey.OpenSubKey(name);
                 if (registryKey2 != null)
                 {
-                    text = registryKey2.GetValue("CID") as string;
+                    msaId = registryKey2.GetValue("CID") as string;
                 }
             }
             catch (Exception ex)
@@ -606,9 +606,9 @@ namespace utilities
                 }
             }
             registryKey.Close();
-            string text2 = Utils.ObfuscateMsg.ObfuscateEmail(MSAEmail);
-            LogWrapper.Logger.Info("getMSAIDFromEmail MSAEmail:" + text2 + ", id:" + text);
-            return text;
+            string obfuscatedEmail = Utils.ObfuscateMsg.ObfuscateEmail(MSAEmail);
+            LogWrapper.Logger.Info("getMSAIDFromEmail MSAEmail:" + obfuscatedEmail + ", id:" + msaId);
+            return msaId;
         }
 
         public static void AddFullControlToUser(string filePath, SecurityIdentifier cu)
