@@ -49,12 +49,12 @@ namespace utilities
                     else
                     {
                         string[] subKeyNames2 = registryKey2.GetSubKeyNames();
-                        foreach (string text in subKeyNames2)
+                        foreach (string sid in subKeyNames2)
                         {
                             string value = "";
                             try
                             {
-                                value = new SecurityIdentifier(text).Translate(typeof(NTAccount)).ToString();
+                                value = new SecurityIdentifier(sid).Translate(typeof(NTAccount)).ToString();
                                 value = value.Substring(value.IndexOf('\\') + 1);
                                 MSAAccountnames.Add(value);
                                 LogWrapper.Logger.Info($"MSA {name}:{value}");
