@@ -348,9 +348,9 @@ namespace utilities
             }
             try
             {
-                WinAPI.LOCALGROUP_MEMBERS_INFO_3 localgroupmemebersinfo_ = default(WinAPI.LOCALGROUP_MEMBERS_INFO_3);
-                localgroupmemebersinfo_.lgrmi3_domainandname = strUser;
-                if (WinAPI.NetLocalGroupAddMembers(null, strGroup, 3u, ref localgroupmemebersinfo_, 1u) == WinAPI.NET_API_STATUS.NERR_Success)
+                WinAPI.LOCALGROUP_MEMBERS_INFO_3 memberInfo = default(WinAPI.LOCALGROUP_MEMBERS_INFO_3);
+                memberInfo.lgrmi3_domainandname = strUser;
+                if (WinAPI.NetLocalGroupAddMembers(null, strGroup, 3u, ref memberInfo, 1u) == WinAPI.NET_API_STATUS.NERR_Success)
                 {
                     result = true;
                 }
