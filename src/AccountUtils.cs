@@ -152,7 +152,7 @@ namespace utilities
             }
             if (!gotMsaNames)
             {
-                msAccountCount = -1;
+                msAccountCount = UNKNOWN_COUNT;
             }
             if (gotLocalAdminNames)
             {
@@ -160,7 +160,7 @@ namespace utilities
             }
             else
             {
-                localAccountCount = -1;
+                localAccountCount = UNKNOWN_COUNT;
             }
             LogWrapper.Logger.Info($"The count of local admin accounts is {localAccountCount}\r\nThe count of MS admin accounts is {msAccountCount}");
         }
@@ -173,7 +173,7 @@ namespace utilities
             if (string.IsNullOrEmpty(admGroupName))
             {
                 LogWrapper.Logger.Error("Cannot query count of domain accounts in a null or empty group.");
-                return -1;
+                return UNKNOWN_COUNT;
             }
             DirectoryEntry directoryEntry = null;
             DirectoryEntry directoryEntry2 = null;
@@ -206,7 +206,7 @@ namespace utilities
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("Failed to get the number of domain accounts in group " + admGroupName + " on machine " + machineName + " due to error " + ex.Message + ".");
-                domainAccountCount = -1;
+                domainAccountCount = UNKNOWN_COUNT;
             }
             finally
             {
@@ -220,7 +220,7 @@ namespace utilities
 
         public static int GetTotalLocalUsersCount()
         {
-            int result = -1;
+            int result = UNKNOWN_COUNT;
             try
             {
                 using PrincipalContext principalContext = new PrincipalContext(ContextType.Machine);
@@ -238,7 +238,7 @@ namespace utilities
 
         public static int GetTotalMSAUsersCount()
         {
-            int result = -1;
+            int result = UNKNOWN_COUNT;
             try
             {
                 if (GetAllMSAAccountNames(out var MSAAccountnames))
@@ -255,30 +255,30 @@ namespace utilities
 
         public static int GetTotalUsersCount()
         {
-            int totalCount = -1;
+            int totalCount = UNKNOWN_COUNT;
             try
             {
                 int totalLocalUsersCount = GetTotalLocalUsersCount();
-                if (-1 == totalLocalUsersCount)
+                if (UNKNOWN_COUNT == totalLocalUsersCount)
                 {
                     LogWrapper.Logger.Error("Failed to get count of all the local users on current machine.");
-                    return -1;
+                    return UNKNOWN_COUNT;
                 }
                 totalCount = totalLocalUsersCount;
                 int totalMSAUsersCount = GetTotalMSAUsersCount();
-                if (-1 == totalMSAUsersCount)
+                if (UNKNOWN_COUNT == totalMSAUsersCount)
                 {
                     LogWrapper.Logger.Error("Failed to get count of all the MSA users on current machine.");
-                    return -1;
+                    return UNKNOWN_COUNT;
                 }
                 totalCount += totalMSAUsersCount;
                 if (NetAPIInterop.IsInDomain())
                 {
                     int domainAdminCount = GetDomainAdminCount();
-                    if (-1 == domainAdminCount)
+                    if (UNKNOWN_COUNT == domainAdminCount)
                     {
                         LogWrapper.Logger.Error("Failed to get count of the domain users on current machine.");
-                        return -1;
+                        return UNKNOWN_COUNT;
                     }
                     totalCount += domainAdminCount;
                 }
@@ -286,7 +286,7 @@ namespace utilities
             catch (Exception ex)
             {
                 LogWrapper.Logger.Error("GetTotalUsersCount(): Failed to get the numbers of all the local, MSA and domain users with " + ex.Message + ".");
-                totalCount = -1;
+                totalCount = UNKNOWN_COUNT;
             }
             return totalCount;
         }
