@@ -91,15 +91,15 @@ namespace utilities
                 {
                     if (item != null)
                     {
-                        using DirectoryEntry directoryEntry2 = new DirectoryEntry(item);
-                        if ("User" == directoryEntry2.SchemaClassName)
+                        using DirectoryEntry member = new DirectoryEntry(item);
+                        if ("User" == member.SchemaClassName)
                         {
-                            int userFlags = (int)directoryEntry2.Properties["UserFlags"][0];
+                            int userFlags = (int)member.Properties["UserFlags"][0];
                             bool enabled = (userFlags & USERFLAGS_DISABLED) == 0;
-                            if (directoryEntry2.Name != null & enabled)
+                            if (member.Name != null & enabled)
                             {
-                                LocalAdmAccountnames.Add(directoryEntry2.Name);
-                                LogWrapper.Logger.Info($"Local admin name: {directoryEntry2.Name}");
+                                LocalAdmAccountnames.Add(member.Name);
+                                LogWrapper.Logger.Info($"Local admin name: {member.Name}");
                             }
                         }
                     }
@@ -177,7 +177,7 @@ namespace utilities
             }
             DirectoryEntry directoryEntry = null;
             DirectoryEntry directoryEntry2 = null;
-            DirectoryEntry directoryEntry3 = null;
+            DirectoryEntry member = null;
             try
             {
                 directoryEntry = new DirectoryEntry("WinNT://" + machineName);
@@ -185,16 +185,16 @@ namespace utilities
                 string schemaClassName = null;
                 foreach (object item in (IEnumerable)directoryEntry2.Invoke("Members"))
                 {
-                    directoryEntry3?.Close();
-                    directoryEntry3 = new DirectoryEntry(item);
-                    schemaClassName = directoryEntry3.SchemaClassName;
+                    member?.Close();
+                    member = new DirectoryEntry(item);
+                    schemaClassName = member.SchemaClassName;
                     if (schemaClassName != null && schemaClassName.Equals("User", StringComparison.CurrentCultureIgnoreCase))
                     {
                         string localMachinePart = ("/" + machineName + "/").ToLowerInvariant();
-                        string memberPath = directoryEntry3.Path.ToLowerInvariant();
+                        string memberPath = member.Path.ToLowerInvariant();
                         if (!string.IsNullOrWhiteSpace(memberPath) && !memberPath.Contains(localMachinePart))
                         {
-                            string sid = new SecurityIdentifier((byte[])directoryEntry3.Properties["objectsid"][0], 0).Value;
+                            string sid = new SecurityIdentifier((byte[])member.Properties["objectsid"][0], 0).Value;
                             if (!string.IsNullOrWhiteSpace(sid) && sid.StartsWith("S-1-5-21") && !sid.EndsWith("-512"))
                             {
                                 domainAccountCount++;
@@ -210,7 +210,7 @@ namespace utilities
             }
             finally
             {
-                directoryEntry3?.Close();
+                member?.Close();
                 directoryEntry2?.Close();
                 directoryEntry?.Close();
             }
