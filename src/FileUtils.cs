@@ -272,22 +272,22 @@ namespace utilities
             }
             else if (argFileSize / K < K)
             {
-                resSizeF = (float)argFileSize / (float)K;
+                resSizeF = (float)argFileSize / K;
                 return resSizeF.ToString(precision) + "KB";
             }
             else if (argFileSize / K / K < K)
             {
-                resSizeF = (float)argFileSize / (float)K / K;
+                resSizeF = (float)argFileSize / K / K;
                 return resSizeF.ToString(precision) + "MB";
             }
             else if (argFileSize / K / K / K < K)
             {
-                resSizeF = (float)argFileSize / (float)K / K / K;
+                resSizeF = (float)argFileSize / K / K / K;
                 return resSizeF.ToString(precision) + "GB";
             }
             else
             {
-                resSizeF = (float)argFileSize / (float)K / K / K / K;
+                resSizeF = (float)argFileSize / K / K / K / K;
                 return resSizeF.ToString(precision) + "TB";
             }
         }
