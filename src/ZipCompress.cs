@@ -47,7 +47,7 @@ namespace utilities
             FileSystemEvents moveFilesEvents = new FileSystemEvents();
             moveFilesEvents.ByteProgression += (object s, ByteProgressionEventArgs e) =>
             {
-                reportProgressCallback?.Invoke((Int32)e.AllFilesBytes.Percent);
+                reportProgressCallback?.Invoke(e.AllFilesBytes.Percent);
 
             };
             moveFilesEvents.ItemException += (object s, ItemExceptionEventArgs e) =>
