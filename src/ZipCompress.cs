@@ -182,8 +182,8 @@ namespace utilities
 
                 zipEvents.ByteProgression += (object s, ByteProgressionEventArgs e) =>
                 {
-                    bool ret = saveBytesProgressCallBack?.Invoke(zipName, e.CurrentItem.FullName, e.CurrentFileBytes.Processed) ?? false;
-                    if (ret)
+                    bool cancel = saveBytesProgressCallBack?.Invoke(zipName, e.CurrentItem.FullName, e.CurrentFileBytes.Processed) ?? false;
+                    if (cancel)
                     {
                         throw new System.ApplicationException("User cancelled extraction");
                     }
@@ -211,26 +211,26 @@ namespace utilities
                 zipEvents.ItemException += (object s, ItemExceptionEventArgs e) =>
                 {
                     var currentFile = e.CurrentItem as AbstractFile;
-                    ZipItemErrorAction ret = ZipItemErrorAction.Ignore;
+                    ZipItemErrorAction action = ZipItemErrorAction.Ignore;
 
                     if (currentFile == null)
                     {
-                        ret = saveItemErrorCallBack?.Invoke(e.CurrentItem.FullName, 0, e.Exception) ?? ZipItemErrorAction.Ignore;
+                        action = saveItemErrorCallBack?.Invoke(e.CurrentItem.FullName, 0, e.Exception) ?? ZipItemErrorAction.Ignore;
                     }
                     else
                     {
-                        ret = saveItemErrorCallBack?.Invoke(e.CurrentItem.FullName, currentFile.Size, e.Exception) ?? ZipItemErrorAction.Ignore;
+                        action = saveItemErrorCallBack?.Invoke(e.CurrentItem.FullName, currentFile.Size, e.Exception) ?? ZipItemErrorAction.Ignore;
                     }
 
                     var innerException = getInnerException(e.Exception);
                     if (innerException != null && innerException is IOException)
                     {
-                        ret = ZipItemErrorAction.Abort;
+                        action = ZipItemErrorAction.Abort;
                         LogWrapper.Logger.Fatal("Deteced IO exception with message " + innerException.Message
                             + " when saving item " + e.CurrentItem.FullName + " and force to abort the zip process!");
                     }
 
-                    switch (ret)
+                    switch (action)
                     {
                         case ZipItemErrorAction.Abort:
                             e.Action = ItemExceptionAction.Abort;
