@@ -128,9 +128,9 @@ namespace utilities
 			{
 				return RegistryType.None;
 			}
-			string[] arr = registry.GetSubKeyNames();
+			string[] names = registry.GetSubKeyNames();
 
-			foreach (string item in arr)
+			foreach (string item in names)
 			{
 				if (string.Compare(item, value, true) == 0)
 				{
@@ -138,9 +138,9 @@ namespace utilities
 				}
 			}
 
-			arr = registry.GetValueNames();
+			names = registry.GetValueNames();
 
-			foreach (string item in arr)
+			foreach (string item in names)
 			{
 				if (string.Compare(item, value, true) == 0)
 				{
