@@ -468,9 +468,9 @@ namespace utilities
 			}
 			try
 			{
-				object values = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
+				object value = registryKey.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames);
 				RegistryValueKind kind = registryKey.GetValueKind(valueName);
-				registryKey.SetValue(newValueName, values, kind);
+				registryKey.SetValue(newValueName, value, kind);
 				registryKey.DeleteValue(valueName, false);
 				return true;
 			}
