@@ -630,9 +630,9 @@ namespace utilities
 			try
 			{
 				string[] values = registryKey.GetValueNames();
-				foreach (string sk in values)
+				foreach (string valueName in values)
 				{
-					if (string.Compare(sk, key, true) == 0)
+					if (string.Compare(valueName, key, true) == 0)
 					{
 						return true;
 					}
