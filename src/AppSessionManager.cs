@@ -141,27 +141,27 @@ namespace utilities
         public bool ExportCurrentSessionFile(string destFileFullPath)
         {
             SaveSessionData();
-            bool flag = FileUtils.CopyFileQuietly(CurrentSessionFileFullPath, destFileFullPath);
-            LogWrapper.Logger.Info($"Export current app session xml file to {destFileFullPath}, result is: {flag}");
-            return flag;
+            bool copied = FileUtils.CopyFileQuietly(CurrentSessionFileFullPath, destFileFullPath);
+            LogWrapper.Logger.Info($"Export current app session xml file to {destFileFullPath}, result is: {copied}");
+            return copied;
         }
 
         public bool RemoveSessionFile()
         {
-            bool flag = false;
+            bool deleted = false;
             lock (_syncLocker)
             {
                 if (!_isSavingSessionData)
                 {
-                    flag = FileUtils.DeleteFileQuietly(CurrentSessionFileFullPath);
+                    deleted = FileUtils.DeleteFileQuietly(CurrentSessionFileFullPath);
                 }
             }
-            if (flag)
+            if (deleted)
             {
                 _currentSessionFolder = null;
             }
-            LogWrapper.Logger.Info("Delete current app session xml file result is: " + flag);
-            return flag;
+            LogWrapper.Logger.Info("Delete current app session xml file result is: " + deleted);
+            return deleted;
         }
 
         private string generateNewSessionId()
@@ -222,10 +222,10 @@ namespace utilities
             bool result = false;
             try
             {
-                string text = CurrentSessionFileFullPath;
-                if (!string.IsNullOrEmpty(text) && File.Exists(text))
+                string sessionFilePath = CurrentSessionFileFullPath;
+                if (!string.IsNullOrEmpty(sessionFilePath) && File.Exists(sessionFilePath))
                 {
-                    result = FileUtils.DeleteDirQuietly(Path.GetDirectoryName(text), true);
+                    result = FileUtils.DeleteDirQuietly(Path.GetDirectoryName(sessionFilePath), true);
                     LogWrapper.Logger.Info("Delete current app session xml directory and files ,result" + result);
                     return result;
                 }
@@ -244,10 +244,10 @@ namespace utilities
             bool result = false;
             try
             {
-                string text = CurrentSessionFileFullPath;
-                if (File.Exists(text))
+                string sessionFilePath = CurrentSessionFileFullPath;
+                if (File.Exists(sessionFilePath))
                 {
-                    File.Delete(text);
+                    File.Delete(sessionFilePath);
                     result = true;
                     LogWrapper.Logger.Info("Delete current app session xml file ,result" + result);
                 }
@@ -287,18 +287,18 @@ namespace utilities
                 {
                     return;
                 }
-                IEnumerable<XElement> enumerable = XDocument.Parse(File.ReadAllText(CurrentSessionFileFullPath, Encoding.UTF8)).Root.Elements("Application");
-                if (enumerable == null || enumerable.Count() <= 0)
+                IEnumerable<XElement> appElements = XDocument.Parse(File.ReadAllText(CurrentSessionFileFullPath, Encoding.UTF8)).Root.Elements("Application");
+                if (appElements == null || appElements.Count() <= 0)
                 {
                     return;
                 }
-                foreach (XElement item in enumerable)
+                foreach (XElement item in appElements)
                 {
-                    string value = item.Attribute("Name").Value;
-                    string value2 = item.Attribute("SessionId").Value;
-                    if (!string.IsNullOrEmpty(value) && !string.IsNullOrEmpty(value2))
+                    string appName = item.Attribute("Name").Value;
+                    string sessionId = item.Attribute("SessionId").Value;
+                    if (!string.IsNullOrEmpty(appName) && !string.IsNullOrEmpty(sessionId))
                     {
-                        _sessions[value] = value2;
+                        _sessions[appName] = sessionId;
                     }
                 }
             }
@@ -310,16 +310,16 @@ namespace utilities
 
         private string GetSessionFileFullPath(string sessionFileFolder)
         {
-            string text = FileUtils.GetValidFullPath(sessionFileFolder);
-            if (string.IsNullOrEmpty(text))
+            string folder = FileUtils.GetValidFullPath(sessionFileFolder);
+            if (string.IsNullOrEmpty(folder))
             {
-                text = AppDomain.CurrentDomain.BaseDirectory;
+                folder = AppDomain.CurrentDomain.BaseDirectory;
             }
-            if (!Directory.Exists(text))
+            if (!Directory.Exists(folder))
             {
-                FileUtils.CreateDirQuietly(text, forceClean: false);
+                FileUtils.CreateDirQuietly(folder, forceClean: false);
             }
-            return Path.Combine(text, "app_session_info.xml");
+            return Path.Combine(folder, "app_session_info.xml");
         }
     }
 }
