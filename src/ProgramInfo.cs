@@ -117,7 +117,7 @@ namespace utilities
         {
             bool retVal = false;
             string displayName;
-            string DisplayVersion = null;
+            string displayVersion = null;
             appVer = null;
             RegistryKey regKey = null;
             RegistryKey subKey = null;
@@ -142,12 +142,12 @@ namespace utilities
                     try
                     {
                         displayName = (string)appKey.GetValue("DisplayName");
-                        DisplayVersion = appKey.GetValue("DisplayVersion")?.ToString();
+                        displayVersion = appKey.GetValue("DisplayVersion")?.ToString();
                         appKey.Close();
                         appKey = null;
                         if (appName.Equals(displayName))
                         {
-                            appVer = DisplayVersion;
+                            appVer = displayVersion;
                             retVal = true;
                             break;
                         }
