@@ -91,7 +91,7 @@ namespace utilities
 
         public static int getKeyAsInt(string path, string keyName, int defaultValue)
         {
-            int bValue = defaultValue;
+            int intValue = defaultValue;
             int tmpValue = 0;
             object returnObj = null;
 
@@ -99,11 +99,11 @@ namespace utilities
             {
                 if (GetDebugRegistryValue(path, keyName, out returnObj) && returnObj is String && Int32.TryParse(returnObj as string, out tmpValue))
                 {
-                    bValue = tmpValue;
+                    intValue = tmpValue;
                 }
             }
 
-            return bValue;
+            return intValue;
         }
 
         public static string getKeyAsString(string path, string keyName, string defaultValue)
