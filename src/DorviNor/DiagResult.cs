@@ -39,14 +39,14 @@ namespace DorviNor {
                     string url = ErrorObjList[i].ErrorUrl;
                     if (!string.IsNullOrEmpty(url)) {
                         try {
-                            string retStr = "ValCode=";
-                            int iComma1 = url.IndexOf(retStr);
+                            string valCodeKey = "ValCode=";
+                            int keyStart = url.IndexOf(valCodeKey);
 
-                            int iComma2 = url.IndexOf('&', iComma1);
-                            if (iComma2 < 0) {
-                                iComma2 = url.Length;
+                            int valueEnd = url.IndexOf('&', keyStart);
+                            if (valueEnd < 0) {
+                                valueEnd = url.Length;
                             }
-                            ret.Append(url.Substring(iComma1 + retStr.Length, iComma2 - iComma1 - retStr.Length));
+                            ret.Append(url.Substring(keyStart + valCodeKey.Length, valueEnd - keyStart - valCodeKey.Length));
                             ret.Append("\n");
                         } catch (System.Exception ex) {
                             Logger.Error("fail to get validation code" + ex.Message);
