@@ -39,7 +39,7 @@ namespace utilities
             {
                 if (Directory.Exists(_currentSessionFolder))
                 {
-                    return Path.Combine(_currentSessionFolder, "app_session_info.xml");
+                    return Path.Combine(_currentSessionFolder, SESSION_FILE_NAME);
                 }
                 return string.Empty;
             }
@@ -191,7 +191,7 @@ namespace utilities
                     if (!string.IsNullOrEmpty(CurrentSessionFileFullPath) && (_isFileDirty || forceSave))
                     {
                         _isSavingSessionData = true;
-                        XElement xElement = new XElement("Applications");
+                        XElement xElement = new XElement(XML_ROOT_NAME);
                         appendSessionData(xElement);
                         XDocument xDocument = new XDocument();
                         xDocument.Add(xElement);
@@ -271,9 +271,9 @@ namespace utilities
             {
                 if (!string.IsNullOrEmpty(session.Key) && !string.IsNullOrEmpty(session.Value))
                 {
-                    XElement xElement = new XElement("Application");
-                    xElement.SetAttributeValue("Name", session.Key);
-                    xElement.SetAttributeValue("SessionId", session.Value);
+                    XElement xElement = new XElement(APP_NODE_NAME);
+                    xElement.SetAttributeValue(APP_NAME_ATTR, session.Key);
+                    xElement.SetAttributeValue(APP_SESSION_ID_ATTR, session.Value);
                     rootElement.Add(xElement);
                 }
             }
@@ -287,15 +287,15 @@ namespace utilities
                 {
                     return;
                 }
-                IEnumerable<XElement> appElements = XDocument.Parse(File.ReadAllText(CurrentSessionFileFullPath, Encoding.UTF8)).Root.Elements("Application");
+                IEnumerable<XElement> appElements = XDocument.Parse(File.ReadAllText(CurrentSessionFileFullPath, Encoding.UTF8)).Root.Elements(APP_NODE_NAME);
                 if (appElements == null || appElements.Count() <= 0)
                 {
                     return;
                 }
                 foreach (XElement item in appElements)
                 {
-                    string appName = item.Attribute("Name").Value;
-                    string sessionId = item.Attribute("SessionId").Value;
+                    string appName = item.Attribute(APP_NAME_ATTR).Value;
+                    string sessionId = item.Attribute(APP_SESSION_ID_ATTR).Value;
                     if (!string.IsNullOrEmpty(appName) && !string.IsNullOrEmpty(sessionId))
                     {
                         _sessions[appName] = sessionId;
@@ -319,7 +319,7 @@ namespace utilities
             {
                 FileUtils.CreateDirQuietly(folder, forceClean: false);
             }
-            return Path.Combine(folder, "app_session_info.xml");
+            return Path.Combine(folder, SESSION_FILE_NAME);
         }
     }
 }
