@@ -551,10 +551,10 @@ namespace utilities
 
         private static bool _cachedPrimaryHDD = false;
         private static bool _isPrimaryHDDFound = false;
-        private static Object _obj = new Object();
+        private static Object _primaryHDDLock = new Object();
         public static bool FindHDD()
         {
-            Monitor.Enter(_obj);
+            Monitor.Enter(_primaryHDDLock);
             try
             {
                 if (_cachedPrimaryHDD == true)
@@ -584,7 +584,7 @@ namespace utilities
             }
             finally
             {
-                Monitor.Exit(_obj);
+                Monitor.Exit(_primaryHDDLock);
             }
 
             return _isPrimaryHDDFound;

@@ -83,7 +83,7 @@ namespace utilities
         // cached mainOS partition
         private static bool _cachedOSLetter = false;
         private static string _OSDriveRoot = String.Empty;
-        private static object _obj = new object();
+        private static object _osLetterLock = new object();
         private static object _shutdownLock = new object();
         private const int SYSTEMSHUTDOWN_TIMEOUTSECOND = 4;
 
@@ -696,7 +696,7 @@ namespace utilities
         // Get primary partition letter
         public static string GetMainOSPartitionLetter()
         {
-            Monitor.Enter(_obj);
+            Monitor.Enter(_osLetterLock);
             LogWrapper.Logger.Debug("GetMainOSPartitionLetter enter");
             try
             {
@@ -748,7 +748,7 @@ namespace utilities
             }
             finally
             {
-                Monitor.Exit(_obj);
+                Monitor.Exit(_osLetterLock);
             }
 
             LogWrapper.Logger.Debug("GetMainOSPartitionLetter exit with empty value");
