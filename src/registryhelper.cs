@@ -111,7 +111,7 @@ namespace utilities
 				return RegistryType.None;
 			}
 
-			return RegistryHelper.GetType(existRegistryKey, value);
+			return RegistryHelper.GetRegistryType(existRegistryKey, value);
 		}
 
 		private static RegistryKey OpenRegistry(string name, RegistryHive registryHive = RegistryHive.LocalMachine,
@@ -122,7 +122,7 @@ namespace utilities
 			return root.OpenSubKey(name, true);
 		}
 
-		private static RegistryType GetType(RegistryKey registry, string value)
+		private static RegistryType GetRegistryType(RegistryKey registry, string value)
 		{
 			if (registry == null)
 			{
