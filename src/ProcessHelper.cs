@@ -692,7 +692,7 @@ namespace utilities
                 var dataPtr = IntPtr.Zero;
                 var sessionInfo = IntPtr.Zero;
                 int sessionCount = 0;
-                int retval = WinAPI.WTSEnumerateSessions(handle, (int) WinAPI.WTS_CONNECTSTATE_CLASS.WTSActive, 1, ref dataPtr, ref sessionCount);
+                int retval = WinAPI.WTSEnumerateSessions(handle, 0, 1, ref dataPtr, ref sessionCount);
                 int dataSize = Marshal.SizeOf(typeof(WinAPI.WTS_SESSION_INFO));
                 sessionInfo = dataPtr;
 
