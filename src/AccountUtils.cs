@@ -40,16 +40,16 @@ namespace utilities
                 string[] subKeyNames = registryKey.GetSubKeyNames();
                 foreach (string name in subKeyNames)
                 {
-                    RegistryKey registryKey2 = registryKey.OpenSubKey(name);
-                    if (registryKey2 == null)
+                    RegistryKey identityKey = registryKey.OpenSubKey(name);
+                    if (identityKey == null)
                     {
                         result = false;
                         LogWrapper.Logger.Debug($"MSA email sid registykey {name} is null");
                     }
                     else
                     {
-                        string[] subKeyNames2 = registryKey2.GetSubKeyNames();
-                        foreach (string sid in subKeyNames2)
+                        string[] sids = identityKey.GetSubKeyNames();
+                        foreach (string sid in sids)
                         {
                             string value = "";
                             try
@@ -65,7 +65,7 @@ namespace utilities
                                 LogWrapper.Logger.Error($"Exception on retriving Msa {name} local name {value}: {ex.Message}");
                             }
                         }
-                        registryKey2.Close();
+                        identityKey.Close();
                     }
                 }
                 registryKey.Close();
@@ -85,9 +85,9 @@ namespace utilities
                     LogWrapper.Logger.Fatal("Administrator Group name is null, return");
                     result = false;
                 }
-                using DirectoryEntry entry = new DirectoryEntry("WinNT://" + Environment.MachineName);
-                using DirectoryEntry directoryEntry = entry.Children.Find(admGroupName, "group");
-                foreach (object item in (IEnumerable)directoryEntry.Invoke("members"))
+                using DirectoryEntry localComputer = new DirectoryEntry("WinNT://" + Environment.MachineName);
+                using DirectoryEntry admGroup = localComputer.Children.Find(admGroupName, "group");
+                foreach (object item in (IEnumerable)admGroup.Invoke("members"))
                 {
                     if (item != null)
                     {
@@ -175,15 +175,15 @@ namespace utilities
                 LogWrapper.Logger.Error("Cannot query count of domain accounts in a null or empty group.");
                 return UNKNOWN_COUNT;
             }
-            DirectoryEntry directoryEntry = null;
-            DirectoryEntry directoryEntry2 = null;
+            DirectoryEntry localComputer = null;
+            DirectoryEntry admGroup = null;
             DirectoryEntry member = null;
             try
             {
-                directoryEntry = new DirectoryEntry("WinNT://" + machineName);
-                directoryEntry2 = directoryEntry.Children.Find(admGroupName, "Group");
+                localComputer = new DirectoryEntry("WinNT://" + machineName);
+                admGroup = localComputer.Children.Find(admGroupName, "Group");
                 string schemaClassName = null;
-                foreach (object item in (IEnumerable)directoryEntry2.Invoke("Members"))
+                foreach (object item in (IEnumerable)admGroup.Invoke("Members"))
                 {
                     member?.Close();
                     member = new DirectoryEntry(item);
@@ -211,8 +211,8 @@ namespace utilities
             finally
             {
                 member?.Close();
-                directoryEntry2?.Close();
-                directoryEntry?.Close();
+                admGroup?.Close();
+                localComputer?.Close();
             }
             LogWrapper.Logger.Info($"There are {domainAccountCount} domain accounts who are local administrators.");
             return domainAccountCount;
