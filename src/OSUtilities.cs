@@ -121,16 +121,26 @@ namespace utilities
             }
         }
 
-        public static void Shutdown(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
+        // Only the first shutdown or reboot request goes on; it gets a fresh event to wait for the handlers.
+        private static bool TryInitiateShutdown()
         {
             lock (_shutdownLock)
             {
                 if (_isShutdownInitiated)
                 {
-                    return;
+                    return false;
                 }
                 _isShutdownInitiated = true;
                 manualEvent = new ManualResetEvent(false);
+                return true;
+            }
+        }
+
+        public static void Shutdown(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
+        {
+            if (!TryInitiateShutdown())
+            {
+                return;
             }
             LogWrapper.Logger.Info("Shutdown request raised");
 
@@ -152,14 +162,9 @@ namespace utilities
 
         public static void Reboot(int delaySecs = SYSTEMSHUTDOWN_TIMEOUTSECOND)
         {
-            lock (_shutdownLock)
+            if (!TryInitiateShutdown())
             {
-                if (_isShutdownInitiated)
-                {
-                    return;
-                }
-                _isShutdownInitiated = true;
-                manualEvent = new ManualResetEvent(false);
+                return;
             }
             LogWrapper.Logger.Info("Reboot request raised");
 
